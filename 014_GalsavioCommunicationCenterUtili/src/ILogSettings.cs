@@ -27,7 +27,8 @@ namespace Galsavio.Communication.Center.Utility
     /// </summary>
     public enum LogLevel
     {
-        Debug, Error, Warning, Info, None
+        Debug, Error, Warning, Info, None,
+        DEBUG = Debug, ERROR = Error, WARNING = Warning, INFO = Info, NONE = None, Warn = Warning, Verbose = Debug, Critical = Error, Exceptions = Error
     }
 
     /// <summary>
@@ -39,6 +40,6 @@ namespace Galsavio.Communication.Center.Utility
         /// Each limit is in mebibytes, e.g. MB_5 means a file over 5 * 1024 * 1024 = 5,242,880
         /// bytes is cleared.
         /// </summary>
-        MB_2, MB_5, MB_10, Unlimited
+        MB_2, MB_5, MB_10, Unlimited, MB_20
     }
 }

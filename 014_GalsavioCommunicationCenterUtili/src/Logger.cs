@@ -108,7 +108,7 @@ namespace Galsavio.Communication.Center.Utility
         private string _message;
         private Exception _exception;
         private DateTime _date;
-        public LogEventArgs(LogLevel logLevel, string message, Exception exception)
+        public LogEventArgs(LogLevel logLevel, string message, Exception exception = null)
         {
             this._logLevel = logLevel;
             this._message = message;
