@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using Galsavio.Communication.Center.Utility.Log;
 
 namespace DataContractLibrary {
 	/// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using System.Xml;
-using System.Windows.Controls;
 using System.ComponentModel;
 using System.Collections.Concurrent;
 

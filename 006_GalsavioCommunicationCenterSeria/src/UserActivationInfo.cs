@@ -7,6 +7,7 @@ namespace Galsavio.Communication.Center.SerialEngine
     /// <summary>
     /// Informations related to the license key
     /// </summary>
+    [Serializable]
     public sealed class UserActivationInfo
     {
         private string _licenseKey = "";

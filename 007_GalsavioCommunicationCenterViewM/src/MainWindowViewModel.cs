@@ -221,7 +221,7 @@ namespace Galsavio.Communication.Center.ViewModel
             {
                 // A connect opens the balloon or refreshes the one already open. The close timer
                 // is stopped so the balloon stays up while traffic continues.
-                if (args.CommunicationEventType == CommunicationEventType.Connect)
+                if (args.CommunicationEventType == CommunicationEventType.TerminalConnected)
                 {
                     var window = ParentWindow;
 
@@ -232,7 +232,7 @@ namespace Galsavio.Communication.Center.ViewModel
                         // Check if the CustomPopup exists, and if it does update the text
                         if (TaskBarIcon.CustomBalloon != null)
                         {
-                            // Stopping the timer here keeps an earlier MessageReceived from
+                            // Stopping the timer here keeps an earlier disconnect from
                             // closing the balloon just after the text has been refreshed.
                             _communicationPopupTimer.Enabled = false;
                             _communicationPopupTimer.Stop();
@@ -250,9 +250,9 @@ namespace Galsavio.Communication.Center.ViewModel
                     }, System.Windows.Threading.DispatcherPriority.Normal);
                 }
                 
-                // Each received message restarts the 3 second close timer, so the balloon
-                // disappears 3 seconds after the last message.
-                if (args.CommunicationEventType == CommunicationEventType.MessageReceived)
+                // Each disconnect restarts the 3 second close timer, so the balloon
+                // disappears 3 seconds after the latest disconnect.
+                if (args.CommunicationEventType == CommunicationEventType.TerminalDisconnected)
                 {
                     var window = ParentWindow;
                     window.InvokeIfRequired(() =>

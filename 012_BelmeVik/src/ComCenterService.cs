@@ -550,7 +550,7 @@ namespace BelmeVik
 
         protected virtual void OnTerminalConnected(object sender, Communication.ConnectionEventArgs e)
         {
-            Service.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.ClientConnected, e.IPAddress, e.Message));
+            Service.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.TerminalConnected, e.IPAddress, e.Message));
             Service.CallClients(string.Format("{0} from: {1}", e.Message, e.IPAddress));
         }
 
@@ -562,7 +562,7 @@ namespace BelmeVik
 
         protected virtual void OnTerminalDisconnected(object sender, Communication.ConnectionEventArgs e)
         {
-            Service.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.ClientDisconnected));
+            Service.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.TerminalDisconnected));
             Service.CallClients(e.Message + " " + e.IPAddress);
             CurrentStatus.Instance.TimeForLastConnectedClient = DateTime.Now.ToString("dd. MMMM - yyyy HH:mm:ss");
         }
@@ -577,7 +577,7 @@ namespace BelmeVik
         {
             Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Info, "Service: " + e, null));
             Service.CallClients(string.Format("{0}" + System.Environment.NewLine, e));
-            Service.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.ServerError, "", e));
+            Service.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.TerminalError, "", e));
         }
 
         protected virtual void OnTransferStarted(object sender, Communication.TransferEventArgs e)

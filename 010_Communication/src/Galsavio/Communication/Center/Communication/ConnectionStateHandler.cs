@@ -245,13 +245,13 @@ namespace Galsavio.Communication.Center.Communication
         {
             Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Debug, "GUI: " + e.Message, null));
             // A connecting terminal is reported to the interface as an established connection.
-            ProxySingleton.Instance.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.ConnectionEstablished, e.IPAddress, e.Message));
+            ProxySingleton.Instance.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.TerminalConnected, e.IPAddress, e.Message));
             ProxySingleton.Instance.OnMessage(e.Message);
         }
 
         void OnTerminalDisconnected(object sender, ConnectionEventArgs e)
         {
-            ProxySingleton.Instance.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.ConnectionClosed));
+            ProxySingleton.Instance.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.TerminalDisconnected));
             ProxySingleton.Instance.OnMessage(e.Message);
         }
 
@@ -260,14 +260,14 @@ namespace Galsavio.Communication.Center.Communication
             Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Debug, "Service: " + e.Message, null));
             ProxySingleton.Instance.OnMessage(e.Message);
             // Connection errors are reported as a closed connection after the message is shown.
-            ProxySingleton.Instance.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.ConnectionClosed));
+            ProxySingleton.Instance.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.TerminalDisconnected));
         }
 
         void OnServerError(object sender, string e)
         {
             Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Debug, "Service: " + e, null));
             ProxySingleton.Instance.OnMessage(e + Environment.NewLine);
-            ProxySingleton.Instance.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.Error, "" , e));
+            ProxySingleton.Instance.NotifyCommunicationEvent(new CommunicationEventArgs(CommunicationEventType.TerminalError, "" , e));
         }
 
         void OnTransferStarted(object sender, TransferEventArgs e)
