@@ -58,6 +58,10 @@ namespace Galsavio.Communication.Center.Utility
                                 if (fileInfo.Length > (10 * 1024) * 1024)
                                     _deleteLogFile = true;
                                 break;
+                            case (LogFileSize.MB_20):
+                                if (fileInfo.Length > (20 * 1024) * 1024)
+                                    _deleteLogFile = true;
+                                break;
                         }
                     }
                 }
@@ -143,14 +147,7 @@ namespace Galsavio.Communication.Center.Utility
                     //Write the log to the file
                     byte[] outputBuffer = Encoding.ASCII.GetBytes(builder.ToString());
                     FileStream fs = new FileStream(_settings.LogFilePath, FileMode.Append, FileAccess.Write, FileShare.Write, 8192, FileOptions.Asynchronous);
-                    fs.BeginWrite(outputBuffer, 0, outputBuffer.Length, delegate(IAsyncResult result)
-                      {
-                          while (!result.IsCompleted)
-                          {
-                              Thread.Sleep(100);
-                          }
-                          fs.EndWrite(result);
-                      }, null);
+                    fs.Write(outputBuffer, 0, outputBuffer.Length);
                     if (fs != null)
                     { fs.Close(); fs.Dispose(); }
 

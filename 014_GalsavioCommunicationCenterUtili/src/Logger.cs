@@ -67,10 +67,10 @@ namespace Galsavio.Communication.Center.Utility
                 _logSettings = new LogSettings();
             
             // The configured level is a minimum. Warning passes Warning and Error but drops Info
-            // and None, and None passes everything. A configured level not listed here passes
-            // nothing.
+            // and None, and None and Debug pass everything.
             switch(_logSettings.LogLevel)
             {
+                case LogLevel.Debug:
                 case LogLevel.None:
                     OnLog(log);
                     break;
