@@ -140,7 +140,8 @@ namespace Galsavio.Communication.Center.Utility
         {
             get
             {
-                return LogLevel.ToString("G");
+                // By value: the enum holds other names of the same values (DEBUG, Verbose, ...)
+                return new[] { "Debug", "Error", "Warning", "Info", "None" }[(int)LogLevel];
             }
         }
 

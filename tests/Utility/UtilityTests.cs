@@ -43,7 +43,7 @@ namespace Galsavio.Tests.Utility
             string text = LogTo(LogLevel.Warning, new LogEventArgs(LogLevel.WARNING, "disk low"),
                 new LogEventArgs(LogLevel.Error, "disk full", new IOException("no space")), new LogEventArgs(LogLevel.Info, "started"));
             Assert.Contains("disk low", text);
-            Assert.Contains("disk full", text);
+            Assert.Contains("Log Severity - Error: disk full", text);
             Assert.DoesNotContain("no space", text);
             Assert.DoesNotContain("started", text);
 
