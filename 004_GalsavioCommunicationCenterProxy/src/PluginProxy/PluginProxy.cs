@@ -348,6 +348,14 @@ namespace Galsavio.Communication.Center.Proxy.PluginProxy
             }
         }
 
+        /// <summary>
+        /// Text the service sends to every connected plugin; a plugin proxy has no display, so it is logged.
+        /// </summary>
+        public void Notify(string text)
+        {
+            Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Info, "PluginProxy: " + text, null));
+        }
+
         public void OnRunProcessBefore(Galsavio.Communication.Center.Core.Process.ProcessListenerAction actionToRun, string param)
         {
             if (_processListener != null)
