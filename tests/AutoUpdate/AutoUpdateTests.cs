@@ -43,14 +43,18 @@ namespace Galsavio.Tests.AutoUpdate
             }
         }
 
-        [Fact]
-        public void CheckAutoUpdateAnswersCouldNotReachDestinationWhenNothingAnswers()
+        static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            return port;
+        }
 
+        /// <summary>Runs action with the update web service's setting pointing at this machine's port</summary>
+        static void WithServiceAt(int port, Action action)
+        {
             var settings = (ApplicationSettingsBase)typeof(AutoUpdateManager).Assembly
                 .GetType("AutoUpdateDLL.Properties.Settings").GetProperty("Default").GetValue(null, null);
             const string urlSetting = "AutoUpdateDLL_com_galsavio_www_GalsavioLicenseServer";
@@ -58,15 +62,54 @@ namespace Galsavio.Tests.AutoUpdate
             settings[urlSetting] = "http://127.0.0.1:" + port + "/licenseserver.asmx";
             try
             {
+                action();
+            }
+            finally
+            {
+                settings[urlSetting] = url;
+            }
+        }
+
+        [Fact]
+        public void WhenNothingAnswersTheCheckCouldNotReachAndTheDownloadThrowsArgumentException()
+        {
+            WithServiceAt(FreePort(), () =>
+            {
                 AutoUpdateResult result = AutoUpdateManager.CheckAutoUpdate(null, "KEY", "MACHINE", "1.0.0.0", true, null);
 
                 Assert.True(result.CouldNotReachDestination);
                 Assert.False(result.NewVersionExists);
                 Assert.False(result.IsLicenseExpired);
-            }
-            finally
+                Assert.Throws<ArgumentException>(() => new AutoUpdateManager().HandleDownloadUpdate(null, "KEY", "MACHINE", "1.0.0.0", "Update.zip"));
+            });
+        }
+
+        [Fact]
+        public void CheckAutoUpdateAnswersIsLicenseExpiredWhenTheServerGivesAPastExpiryDate()
+        {
+            int port = FreePort();
+            using (var server = new HttpListener())
             {
-                settings[urlSetting] = url;
+                server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                server.Start();
+                server.BeginGetContext(asyncResult =>
+                {
+                    HttpListenerResponse response = server.EndGetContext(asyncResult).Response;
+                    byte[] body = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
+                        "<GetExpireDateResponse xmlns=\"GalsavioLicenseServer\"><GetExpireDateResult>01-01-2020</GetExpireDateResult></GetExpireDateResponse></soap:Body></soap:Envelope>");
+                    response.ContentType = "text/xml; charset=utf-8";
+                    response.OutputStream.Write(body, 0, body.Length);
+                    response.Close();
+                }, null);
+
+                WithServiceAt(port, () =>
+                {
+                    AutoUpdateResult result = AutoUpdateManager.CheckAutoUpdate(null, "KEY", "MACHINE", "1.0.0.0", true, null);
+
+                    Assert.True(result.IsLicenseExpired);
+                    Assert.False(result.CouldNotReachDestination);
+                    Assert.False(result.NewVersionExists);
+                });
             }
         }
 
