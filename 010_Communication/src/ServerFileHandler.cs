@@ -456,7 +456,7 @@ namespace Communication
 
         internal event ServerEventHandler<object, ProcessEventArgs> ProcessInfo;
 
-        public static RunProcessObserver.IRunProcessObservable ObservableImplementation { get; set; }
+        public static Galsavio.Communication.Center.Core.Process.RunProcessObserver.IRunProcessObservable ObservableImplementation { get; set; }
 
         /// <summary>
         /// Runs the configured steps before a transfer through the USB proxy or through the

@@ -9,7 +9,7 @@ namespace BelmeVik
     /// Forwards process events to one plugin's WCF callback channel, restarting the plugin's
     /// Windows service when the channel is no longer open.
     /// </summary>
-    public sealed class PluginProcessStateCallback : RunProcessObserver.IRunProcessListener
+    public sealed class PluginProcessStateCallback : Galsavio.Communication.Center.Core.Process.RunProcessObserver.IRunProcessListener
     {
         public IPluginServiceCallback Callback { get; private set; }
         private string _listenerName;

@@ -72,7 +72,7 @@ namespace Galsavio.Communication.Center.Core.ExtensionMethod
             return -1;
         }
 
-        public static void InvokeIfRequired(this DispatcherObject control, Action methodCall, DispatcherPriority priority)
+        public static void InvokeIfRequired(this DispatcherObject control, Action methodCall, DispatcherPriority priority = DispatcherPriority.Normal)
         {
             // With no dispatcher there is no UI thread to marshal to, so the action runs inline.
             if(control == null || control.Dispatcher == null)

@@ -3,7 +3,6 @@ using System.Windows.Data;
 using System.Windows.Controls;
 using Galsavio.Communication.Center.Core.ExtensionMethod;
 using Galsavio.Communication.Center.Core.ViewModels;
-using Galsavio.Communication.Center.Core.Constants;
 using Galsavio.Communication.Center.SerialEngine;
 
 
