@@ -67,7 +67,7 @@ namespace Galsavio.Communication.Center.License
             string returningValue = Convert.ToBase64String(user_keyBytes);
             return returningValue;
         }
-        internal static string Decrypt(string encryptedSerial)
+        internal static string Decrypt(this string encryptedSerial)
         {
             byte[] initVectorBytes = Encoding.ASCII.GetBytes(_initVector);
             byte[] saltValueBytes = Encoding.ASCII.GetBytes(_saltValue);

@@ -513,6 +513,6 @@ namespace Galsavio.Communication.Center.License
     }
     public enum ChangedType
     {
-        Unloaded = 0, Loaded = 1
+        Unloaded = 0, Removed = Unloaded, Loaded = 1
     }
 }
