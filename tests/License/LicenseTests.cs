@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Galsavio.Communication.Center.Core.Plugin;
 using Galsavio.Communication.Center.License;
 using Xunit;
@@ -107,6 +109,32 @@ namespace Galsavio.Tests.License
             Assert.Empty(_handler.AvailablePluginInformations);
             Assert.Empty(_handler.InstalledPlugins);
             Assert.False(PluginLicenseHandler.HasPluginInstalled);
+        }
+
+        [Fact]
+        public void LocalPluginListStaysAsItIsWhenTheLicenceServerRefuses()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var settings = Galsavio.Communication.Center.Core.Properties.Settings.Default;
+            const string name = "Galsavio_Communication_Center_Core_GalsavioLicenseServer_GalsavioLicenseServer";
+            object previous = settings[name];
+            settings[name] = "http://127.0.0.1:" + port + "/licenseserver.asmx";
+            var local = Available(false);
+            _handler.AvailablePluginInformations.Add(local);
+            try
+            {
+                Assert.Throws<WebException>(() => _handler.GetPluginInformationFromServer(null, "M1", "K1"));
+            }
+            finally
+            {
+                settings[name] = previous;
+            }
+            Assert.Same(local, Assert.Single(_handler.AvailablePluginInformations));
+            Assert.Equal("Scanner", local.PluginName);
+            Assert.False(File.Exists(PluginFile));
         }
     }
 }
