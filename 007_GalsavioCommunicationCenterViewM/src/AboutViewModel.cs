@@ -11,7 +11,6 @@ using Galsavio.Communication.Center.Core;
 using Galsavio.Communication.Center.Core.Commands;
 using Galsavio.Communication.Center.Core.ServiceInterfaces;
 using Galsavio.Communication.Center.Core.ViewModels;
-using Galsavio.Communication.Center.DataContractLibrary.GalsavioWebService;
 using Galsavio.Communication.Center.SerialEngine;
 using Galsavio.Communication.Center.Utility;
 using Galsavio.Communication.Center.Core.Threading;

@@ -9,6 +9,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using AutoUpdateDLL;
 using AutoUpdateDLL.com.galsavio.www;
+using PluginAutoUpdateInformation = AutoUpdateDLL.com.galsavio.www.PluginAutoUpdateInformation;
 using DataContractLibrary;
 using Galsavio.Communication.Center.Communication;
 using Galsavio.Communication.Center.Core;
@@ -80,7 +81,7 @@ namespace Galsavio.Communication.Center.ViewModel
 
                     try
                     {
-                        using (var svc = new GalsavioLicenseServer())
+                        using (var svc = new Core.GalsavioLicenseServer.GalsavioLicenseServer())
                         {
                             svc.Proxy = GetProxy();
                             var result = svc.GetExpireDate(UserActivationInfo.LicenseKey);

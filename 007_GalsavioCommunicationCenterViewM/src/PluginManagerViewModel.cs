@@ -136,7 +136,7 @@ namespace Galsavio.Communication.Center.ViewModel
                         {
                             _isExecutingWebserviceCommand = false;
 
-                            this.ParentWindow.InvokeIfRequired(new Action(() => { CommandManager.InvalidateRequerySuggested(); }), DispatcherPriority.DataBind);
+                            ParentWindow.InvokeIfRequired(new Action(() => { CommandManager.InvalidateRequerySuggested(); }), DispatcherPriority.DataBind);
                         }
                     });
         }
@@ -572,11 +572,11 @@ namespace Galsavio.Communication.Center.ViewModel
                     {
                         // must invoke, because all Galsavio CC plugins are refreshed when a plugin is loaded in the catch e.g. call
 
-                        this.ParentWindow.InvokeIfRequired(new Action(() => { _messageBoxService.ShowError(e.Message); }), DispatcherPriority.DataBind);
+                        ParentWindow.InvokeIfRequired(new Action(() => { _messageBoxService.ShowError(e.Message); }), DispatcherPriority.DataBind);
 
                         _isExecutingWebserviceCommand = false;
 
-                        this.ParentWindow.InvokeIfRequired(new Action(() => { CommandManager.InvalidateRequerySuggested(); }), DispatcherPriority.DataBind);
+                        ParentWindow.InvokeIfRequired(new Action(() => { CommandManager.InvalidateRequerySuggested(); }), DispatcherPriority.DataBind);
 
                         return;
                     }
@@ -592,7 +592,7 @@ namespace Galsavio.Communication.Center.ViewModel
                         {
                             // must invoke, because all Galsavio CC plugins are refreshed when a plugin is loaded in the catch e.g. call
 
-                            this.ParentWindow.InvokeIfRequired(new Action(() =>
+                            ParentWindow.InvokeIfRequired(new Action(() =>
                                 {
                                     if (_messageBoxService.ShowYesNo("Plugin downloaded successfully\n\nDo you want to install the Plugin now?", CustomDialogIcons.Exclamation).Equals(CustomDialogResults.Yes))
                                     {
@@ -606,7 +606,7 @@ namespace Galsavio.Communication.Center.ViewModel
                     {
                         // must invoke, because all Galsavio CC plugins are refreshed when a plugin is loaded in the catch e.g. call
 
-                        this.ParentWindow.InvokeIfRequired(new Action(() =>
+                        ParentWindow.InvokeIfRequired(new Action(() =>
                                 {
                                     _messageBoxService.ShowError(e.Message);
                                 }), DispatcherPriority.DataBind);
@@ -615,7 +615,7 @@ namespace Galsavio.Communication.Center.ViewModel
                     {
                         _isExecutingWebserviceCommand = false;
 
-                        this.ParentWindow.InvokeIfRequired(new Action(() => { CommandManager.InvalidateRequerySuggested(); }), DispatcherPriority.DataBind);
+                        ParentWindow.InvokeIfRequired(new Action(() => { CommandManager.InvalidateRequerySuggested(); }), DispatcherPriority.DataBind);
                     }
                 });
         }
@@ -904,6 +904,14 @@ namespace Galsavio.Communication.Center.ViewModel
             throw new TypeLoadException("The specified file was not recognized as a valid Galsavio Communication Center Plugin");
         }
 
+        private T ValidatePlugin<T>(string filePath, T plugin) where T : IPlugin
+        {
+            // Throws when the licence does not cover the plugin's module or the plugin is already installed.
+            _pluginLicenseHandler.VerifyCanInstallPlugin(UserActivationInfo.MachineID, UserActivationInfo.LicenseKey, filePath, plugin);
+
+            return plugin;
+        }
+
         private Type FindExportedTypeAndValidatePlugin(string filePath, string interfaceType)
         {
             Assembly assembly = Assembly.LoadFrom(filePath);
@@ -1020,7 +1028,7 @@ namespace Galsavio.Communication.Center.ViewModel
                             if (!x.IsWindowsService)
                             {                                                                    
                                 // must invoke, because all Galsavio CC plugins are refreshed when a plugin is loaded in the catch e.g. call
-                                this.ParentWindow.InvokeIfRequired(new Action(() =>
+                                ParentWindow.InvokeIfRequired(new Action(() =>
                                     {
                                         _messageBoxService.ShowInformation("The installed plugin: " + x.PluginName + " could not be loaded\n\nThe Associated Windows Service - " + x.ServiceControllerName + " is not installed");
                                     }), DispatcherPriority.DataBind);                                
@@ -1105,7 +1113,7 @@ namespace Galsavio.Communication.Center.ViewModel
             catch (Exception e)
             {
                 // must invoke, because all Galsavio CC plugins are refreshed when a plugin is loaded in the catch e.g. call
-                this.ParentWindow.InvokeIfRequired(new Action(() =>{ _messageBoxService.ShowError(e.Message); }), DispatcherPriority.Normal);
+                ParentWindow.InvokeIfRequired(new Action(() =>{ _messageBoxService.ShowError(e.Message); }), DispatcherPriority.Normal);
             }
         }
 
