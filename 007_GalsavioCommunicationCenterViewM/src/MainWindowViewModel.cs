@@ -17,7 +17,6 @@ using Galsavio.Communication.Center.Core.PropertyObserver;
 using Galsavio.Communication.Center.Core.ServiceInterfaces;
 using Galsavio.Communication.Center.Core.ViewModels;
 using Galsavio.Communication.Center.Core.ViewModels.Bases;
-using Galsavio.Communication.Center.Core.ViewModels.Server;
 using Galsavio.Communication.Center.Core.Plugin;
 using Galsavio.Communication.Center.Core.Threading;
 using Galsavio.Communication.Center.Proxy;

@@ -182,7 +182,7 @@ namespace Galsavio.Communication.Center.ViewModel
 
         private void PluginLicenseHandler_PluginLicenseCollectionsChanged(object sender, PluginLicenseChangedEventArgs e)
         {
-            if (e.ChangedType == ChangedType.Removed)
+            if (e.ChangedType == ChangedType.Unloaded)
             {                
                 Mediator.NotifyColleagues<IUIPlugin>("UIPluginUninstalled", e.InstalledPluginInformation.UserInterfacePlugin);
 
