@@ -182,7 +182,7 @@ namespace Galsavio.Communication.Center.ViewModel
 
         private void PluginLicenseHandler_PluginLicenseCollectionsChanged(object sender, PluginLicenseChangedEventArgs e)
         {
-            if (e.ChangedType == ChangedType.Unloaded)
+            if (e.ChangedType == ChangedType.Removed)
             {                
                 Mediator.NotifyColleagues<IUIPlugin>("UIPluginUninstalled", e.InstalledPluginInformation.UserInterfacePlugin);
 
