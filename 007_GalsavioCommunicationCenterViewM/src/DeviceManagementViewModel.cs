@@ -1108,7 +1108,7 @@ namespace Galsavio.Communication.Center.ViewModel
 
         private List<FileInformation> GetExefilesInPath(string path)
         {
-            var files = _remoteAPI.EnumerateFiles(path + "*.exe").ToList();
+            var files = _remoteAPI.EnumFiles(path + "*.exe").ToList();
             if (files == null || files.Count == 0)
             {
                 return null;

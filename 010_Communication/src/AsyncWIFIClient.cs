@@ -10,15 +10,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Xml.Serialization;
 
-using Galsavio.Communication.Center.WSDL;
 using DCC_SerialEngine;
-using Galsavio.Communication.Center.GPRSResend;
 using Galsavio.Communication.Center.Core;
 using Galsavio.Communication.Center.Utility;
 using Galsavio.Communication.Center.License;
-using Galsavio.Communication.Center.LicenseActivation;
 using System.Linq;
-using Galsavio.Communication.Center.XMLHandler;
 using ICSharpCode.SharpZipLib.Zip;
 using DataContractLibrary;
 using ICSharpCode.SharpZipLib.Core;

@@ -101,7 +101,8 @@ namespace Communication
             {
                 _remoteAPI = RAPIWrapper.Instance.RemoteAPI;
 
-                if (!ServerInformation.IsWindowsVista)
+                // ServerInformation knows Windows versions only and throws on Mono's Unix platform.
+                if (Environment.OSVersion.Platform != PlatformID.Unix && !ServerInformation.IsWindowsVista)
                 {
                     try
                     {

@@ -132,7 +132,15 @@ namespace Communication
                 HandleClientSerialNumbers.Initialize();
                 _listener.Bind(_endPoint);
                 _listener.Listen(-1);
-                _listener.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.AcceptConnection, 3000);
+                try
+                {
+                    _listener.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.AcceptConnection, 3000);
+                }
+                catch (SocketException exc)
+                {
+                    // Mono refuses this option at TCP level ("Protocol option not supported"); the listener works without it.
+                    Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Debug, exc.Message, exc));
+                }
 
                 // Starts the accept loop; each OnAccept call queues the next accept in its finally
                 // block.
