@@ -469,8 +469,8 @@ namespace Communication
                             string startFileParameter = _settings.UseParameterForExportFiles && _hasReceivedExportPamaters ? _exportParameterValue : null;
                             ServerFileInfo fileToUpload = _fileHandler.FindFile(startFileParameter, protocolValues);
                             TransferStarted(this, new TransferEventArgs(fileToUpload.FileInfo.Name, false, fileToUpload.FileInfo.Length, ClientIP.ToString(), "Sending file to Client: "));
-                            BeginSendFile(fileToUpload.FileInfo.FullName);
                             _filePathforCurrentUploadFile = fileToUpload.FileInfo.FullName;
+                            BeginSendFile(fileToUpload.FileInfo.FullName);
                             break;
                         case "DCC_CMD|UPDATE_SOFTWARE_GET|":
                             string appName = protocolValues.Split(',')[0];
@@ -1048,8 +1048,8 @@ namespace Communication
                     if (bytesread > 0)
                     {
                         _bytesTransfered += bytesread;
-                        DestinationStream.BeginWrite(Buffer, 0, bytesread, OnSendFile, this);
                         BytesTransfered(this, new BytesTransferedEventArgs("", _bytesTransfered, LocalStream.Length));
+                        DestinationStream.BeginWrite(Buffer, 0, bytesread, OnSendFile, this);
                     }
                     else
                     {

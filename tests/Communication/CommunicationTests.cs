@@ -164,13 +164,13 @@ namespace Galsavio.Tests.Terminals
                 _config.OverwriteFiles = true;
                 Assert.Equal("DCS_REPLY|PUT_FILE_OK||END", terminal.Talk("DCC_CMD|PUT|b.txt,3|END"));
                 Assert.Equal("DCS_REPLY|PUT_FILE_COMPLETE||END", terminal.Talk("new"));
+                WaitFor(() => File.ReadAllText(Path.Combine(Dir("import"), "b.txt")) == "new");
                 _config.OverwriteFiles = false;
                 string xml = "<?xml version=\"1.0\"?><Data><B>2</B></Data>";
                 terminal.Talk("DCC_CMD|PUT|d.xml," + xml.Length + "|END");
                 Assert.Equal("DCS_REPLY|PUT_FILE_COMPLETE||END", terminal.Talk(xml));
                 WaitFor(() => File.ReadAllText(Path.Combine(Dir("import"), "d.xml")).Contains("<B>2</B>"));
                 Assert.Contains("<A>1</A>", File.ReadAllText(Path.Combine(Dir("import"), "d.xml")));
-                Assert.Equal("new", File.ReadAllText(Path.Combine(Dir("import"), "b.txt")));
                 Assert.Equal(new[] { "b.txt", "d.xml" }, Directory.GetFiles(Dir("import")).Select(Path.GetFileName).OrderBy(x => x));
 
                 Assert.Equal("DCS_REPLY|SEND_LOG_FILE_YES||END", terminal.Talk("DCC_CMD|SEND_LOG_FILE_REQUEST||END"));
