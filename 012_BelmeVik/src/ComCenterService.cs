@@ -498,9 +498,9 @@ namespace BelmeVik
             }
             else
             {
-                // After InitializeServerShutDown the type is None. This reactivates the existing
+                // After InitializeServerShutDown the type is Shutdown. This reactivates the existing
                 // connection instead of creating a new one.
-                if (_connection.CommunicationType == Communication.ServerCommunicationType.None)
+                if (_connection.CommunicationType == Communication.ServerCommunicationType.Shutdown)
                 {
                     _connection.CommunicationType = Communication.ServerCommunicationType.WIFI;
                 }
@@ -604,7 +604,7 @@ namespace BelmeVik
         }
 
         /// <summary>
-        /// Marks the configuration as shut down and persists that, then sets the type to None. It
+        /// Marks the configuration as shut down and persists that, then sets the type to Shutdown. It
         /// does nothing when no connection exists.
         /// </summary>
         private void InitializeServerShutDown()
@@ -617,7 +617,7 @@ namespace BelmeVik
                 _serverConfig.Save();
                 if (_connection != null)
                 {
-                    _connection.CommunicationType = Communication.ServerCommunicationType.None;
+                    _connection.CommunicationType = Communication.ServerCommunicationType.Shutdown;
                 }
             }
         }

@@ -6,7 +6,6 @@ using System.Threading;
 using Galsavio.Communication.Center.SerialEngine;
 using Galsavio.Communication.Center.Utility;
 using Microsoft.Win32;
-using Galsavio.Communication.Center.Utility.Encryption;
 using System.IO.Compression;
 using DataContractLibrary;
 using System.Security.AccessControl;
