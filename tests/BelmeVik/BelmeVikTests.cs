@@ -144,7 +144,7 @@ namespace Galsavio.Tests.BelmeVik
         static ServiceProxy Connect(Client client)
         {
             var proxy = new ServiceProxy(new InstanceContext(client), new NetTcpBinding(), new EndpointAddress("net.tcp://127.0.0.1:8223/GalsavioCommunicationCenter/service"));
-            proxy.Connect();
+            proxy.EndConnect(proxy.BeginConnect(null, null));
             return proxy;
         }
 
@@ -194,7 +194,7 @@ namespace Galsavio.Tests.BelmeVik
                 Assert.True(client.Notified.WaitOne(5000));
                 Assert.Equal("Auto-detection request from Client - 127.0.0.1", client.Text);
 
-                ServerConfiguration config = proxy.GetConfig();
+                ServerConfiguration config = proxy.EndGetConfig(proxy.BeginGetConfig(null, null));
                 Assert.Equal(_port, config.ServerPort);
                 config.CommunicationType = "USB";
                 Assert.False(proxy.SetConfig(config, false));
@@ -202,7 +202,7 @@ namespace Galsavio.Tests.BelmeVik
                 config.ServerPort = _port + 1;
                 Assert.True(proxy.SetConfig(config, false));
 
-                Assert.Equal(_port + 1, proxy.GetConfig().ServerPort);
+                Assert.Equal(_port + 1, proxy.EndGetConfig(proxy.BeginGetConfig(null, null)).ServerPort);
                 Assert.Contains("|PORT=" + (_port + 1) + "|", Detect(port => "FIND|" + port));
             }
             finally
