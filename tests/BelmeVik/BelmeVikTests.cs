@@ -100,6 +100,7 @@ namespace Galsavio.Tests.BelmeVik
         {
             _service.Stop();
             File.Delete(ConfigFile);
+            File.Delete(Path.Combine(Path.GetTempPath(), "BelmeVik.exe.config"));
             Directory.Delete(_dir, true);
         }
 
