@@ -46,6 +46,8 @@ namespace Galsavio.Communication.Center
             visualizer.Register("SupportHelpPopup", typeof(SupportHelpPopup));
             visualizer.Register("ActivateLicenseKeyWindow", typeof(ActivateLicenseKeyWindow));
             visualizer.Register("ChangeLicenseKeyWindow", typeof(ChangeLicenseKeyWindow));
+            visualizer.Register("WPFMessageBoxWindow", typeof(WPFMessageBoxWindow));
+            ViewModelBase.ServiceProvider.Add(typeof(IMessageBoxService), new MessageBoxWindowService());
 
             ViewModelBase.TaskBarIcon = new TaskbarIcon();
             ViewModelBase.MainExecuteablePath = Assembly.GetExecutingAssembly().Location;
