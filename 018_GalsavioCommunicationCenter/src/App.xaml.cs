@@ -33,6 +33,8 @@ namespace Galsavio.Communication.Center
                 Environment.Exit(-1);
             }
 
+            var loadingScreen = new Controls.LoadingScreen();
+            loadingScreen.Show();
             ViewModelBase.ServerConfiguration = ServerConfigurationManager.CreateServerConfiguration();
 
             var visualizer = ViewModelBase.ServiceProvider.Resolve<IUIVisualizerService>();
@@ -59,6 +61,7 @@ namespace Galsavio.Communication.Center
             window.DataContext = _mainWindowViewModel;
             _mainWindowViewModel.Initialize();
             window.Show();
+            loadingScreen.CloseWindow();
 
             var errors = ViewModelBase.ServerConfiguration.ValidationErrors;
             _mainWindowViewModel.ConfigurationErrors = errors != null && errors.Any() ? errors : null;

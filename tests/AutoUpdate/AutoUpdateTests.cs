@@ -3,7 +3,6 @@ using System.Configuration;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using AutoUpdateDLL;
@@ -43,15 +42,6 @@ namespace Galsavio.Tests.AutoUpdate
             }
         }
 
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         /// <summary>Runs action with the update web service's setting pointing at this machine's port</summary>
         static void WithServiceAt(int port, Action action)
         {
@@ -73,7 +63,7 @@ namespace Galsavio.Tests.AutoUpdate
         [Fact]
         public void WhenNothingAnswersTheCheckCouldNotReachAndTheDownloadThrowsArgumentException()
         {
-            WithServiceAt(FreePort(), () =>
+            WithServiceAt(Loopback.FreePort(), () =>
             {
                 AutoUpdateResult result = AutoUpdateManager.CheckAutoUpdate(null, "KEY", "MACHINE", "1.0.0.0", true, null);
 
@@ -87,7 +77,7 @@ namespace Galsavio.Tests.AutoUpdate
         [Fact]
         public void CheckAutoUpdateAnswersIsLicenseExpiredWhenTheServerGivesAPastExpiryDate()
         {
-            int port = FreePort();
+            int port = Loopback.FreePort();
             using (var server = new HttpListener())
             {
                 server.Prefixes.Add("http://127.0.0.1:" + port + "/");

@@ -89,10 +89,7 @@ namespace Galsavio.Tests.BelmeVik
         {
             File.Delete(ConfigFile);
             Directory.CreateDirectory(_dir);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            _port = Loopback.FreePort();
             _service = (ServiceRunner)NewDomain(true).CreateInstanceAndUnwrap(typeof(ServiceRunner).Assembly.FullName, typeof(ServiceRunner).FullName);
         }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using DataContractLibrary;
 using Galsavio.Communication.Center.Core.GalsavioLicenseServer;
 using Galsavio.Communication.Center.Core.Helper;
@@ -140,26 +139,13 @@ namespace Galsavio.Tests.Core
         [Fact]
         public void LicenseServerClientFailsWithAWebExceptionWhenNothingAnswers()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            var settings = Galsavio.Communication.Center.Core.Properties.Settings.Default;
-            const string name = "Galsavio_Communication_Center_Core_GalsavioLicenseServer_GalsavioLicenseServer";
-            var previous = settings[name];
-            settings[name] = "http://127.0.0.1:" + port + "/licenseserver.asmx";
-            try
+            Loopback.WithNoLicenseServer(() =>
             {
                 using (var client = new GalsavioLicenseServer())
                 {
                     Assert.Throws<WebException>(() => client.GetExpireDate("KEY"));
                 }
-            }
-            finally
-            {
-                settings[name] = previous;
-            }
+            });
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using Galsavio.Communication.Center.Core.Plugin;
 using Galsavio.Communication.Center.License;
 using Xunit;
@@ -114,24 +113,10 @@ namespace Galsavio.Tests.License
         [Fact]
         public void LocalPluginListStaysAsItIsWhenTheLicenceServerRefuses()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var settings = Galsavio.Communication.Center.Core.Properties.Settings.Default;
-            const string name = "Galsavio_Communication_Center_Core_GalsavioLicenseServer_GalsavioLicenseServer";
-            object previous = settings[name];
-            settings[name] = "http://127.0.0.1:" + port + "/licenseserver.asmx";
             var local = Available(false);
             _handler.AvailablePluginInformations.Add(local);
-            try
-            {
-                Assert.Throws<WebException>(() => _handler.GetPluginInformationFromServer(null, "M1", "K1"));
-            }
-            finally
-            {
-                settings[name] = previous;
-            }
+            Loopback.WithNoLicenseServer(() =>
+                Assert.Throws<WebException>(() => _handler.GetPluginInformationFromServer(null, "M1", "K1")));
             Assert.Same(local, Assert.Single(_handler.AvailablePluginInformations));
             Assert.Equal("Scanner", local.PluginName);
             Assert.False(File.Exists(PluginFile));

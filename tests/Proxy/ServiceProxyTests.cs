@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.Threading;
@@ -40,10 +39,7 @@ namespace Galsavio.Tests.Proxy
         [Fact]
         public void ServiceProxyCallsTheServiceAndTheNotifyCallbackReachesTheProxySingleton()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            string address = "net.tcp://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/GalsavioCommunicationCenter/service";
-            listener.Stop();
+            string address = "net.tcp://127.0.0.1:" + Loopback.FreePort() + "/GalsavioCommunicationCenter/service";
             var binding = new NetTcpBinding(SecurityMode.None) { OpenTimeout = TimeSpan.FromSeconds(10), SendTimeout = TimeSpan.FromSeconds(10) };
             var host = new ServiceHost(typeof(TestService));
             host.AddServiceEndpoint(typeof(ITestService), binding, address);

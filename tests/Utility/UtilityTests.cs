@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -62,10 +61,7 @@ namespace Galsavio.Tests.Utility
         [Fact]
         public void DownloadHelperReportsProgressAndCompletionForAServedFile()
         {
-            var socket = new TcpListener(IPAddress.Loopback, 0);
-            socket.Start();
-            int port = ((IPEndPoint)socket.LocalEndpoint).Port;
-            socket.Stop();
+            int port = Loopback.FreePort();
             byte[] content = Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray();
             var server = new HttpListener();
             server.Prefixes.Add("http://127.0.0.1:" + port + "/");
