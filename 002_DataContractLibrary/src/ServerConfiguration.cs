@@ -121,9 +121,9 @@ namespace DataContractLibrary
 		}
 
 		/// <summary>
-		/// Takes the settings of another configuration; the communication type only if updateCommunication is set.
+		/// Takes the settings of another configuration; the communication type too unless updateCommunication is false.
 		/// </summary>
-		public void Import(ServerConfiguration configuration, bool updateCommunication = false)
+		public void Import(ServerConfiguration configuration, bool updateCommunication = true)
 		{
 			string communicationType = CommunicationType;
 			ServerConfigurationManager.CloneConfiguration(configuration, this);

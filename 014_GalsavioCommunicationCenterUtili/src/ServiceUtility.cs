@@ -88,8 +88,6 @@ namespace Galsavio.Communication.Center.Utility
 
         public static void UninstallService(string path, string serviceName)
         {
-            if (VerifyServiceExist(serviceName))
-                StopService(serviceName);
             ManagedInstallerClass.InstallHelper(new string[] { "/u", path });
         }
 

@@ -110,14 +110,14 @@ namespace Galsavio.Tests.DataContract
             var target = NewConfig();
             bool notified = false;
             target.PropertyChanged += (s, e) => notified |= e.PropertyName == "UseParameterForExportFiles";
-            target.Import(loaded);
+            target.Import(loaded, updateCommunication: false);
             Assert.True(target.OverwriteFiles);
             Assert.False(target.AppendImportedFiles);
             Assert.True(target.UseParameterForExportFiles);
             Assert.True(notified);
             Assert.Equal("USB", target.CommunicationType);
 
-            target.Import(loaded, updateCommunication: true);
+            target.Import(loaded);
             Assert.Equal("WIFI", target.CommunicationType);
             target.AppendImportedFiles = true;
             Assert.False(target.OverwriteFiles);
