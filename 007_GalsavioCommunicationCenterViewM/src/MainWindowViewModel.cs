@@ -295,7 +295,7 @@ namespace Galsavio.Communication.Center.ViewModel
         }
 
         /// <summary>
-        /// Closing and disabling together leave the timer idle until the next MessageReceived event
+        /// Closing and disabling together leave the timer idle until the next TerminalDisconnected event
         /// starts it again.
         /// </summary>
         void CommunicationPopupTimer_Tick(object sender, EventArgs e)

@@ -58,8 +58,8 @@ namespace Galsavio.Communication.Center
             ViewModelBase.ParentWindow = window;
             MainWindow = window;
             _mainWindowViewModel = new MainWindowViewModel();
-            window.DataContext = _mainWindowViewModel;
             _mainWindowViewModel.Initialize();
+            window.DataContext = _mainWindowViewModel;
             window.Show();
             loadingScreen.CloseWindow();
 

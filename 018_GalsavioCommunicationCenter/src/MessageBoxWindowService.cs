@@ -1,5 +1,6 @@
 namespace Galsavio.Communication.Center
 {
+    using System.Windows;
     using Core.ServiceInterfaces;
     using Core.ViewModels;
     using ViewModel;
@@ -14,8 +15,9 @@ namespace Galsavio.Communication.Center
 
         private static bool? Show(string message, CustomDialogButtons buttons, WPFMessageBoxIcon icon)
         {
-            return ViewModelBase.ServiceProvider.Resolve<IUIVisualizerService>()
-                .ShowDialog("WPFMessageBoxWindow", new WPFMessageBoxWindowViewModel(message, Title, buttons, icon));
+            // Callers on pool threads too: the window is made on the UI thread
+            return Application.Current.Dispatcher.Invoke(() => ViewModelBase.ServiceProvider.Resolve<IUIVisualizerService>()
+                .ShowDialog("WPFMessageBoxWindow", new WPFMessageBoxWindowViewModel(message, Title, buttons, icon)));
         }
 
         public void ShowError(string message)
