@@ -164,12 +164,15 @@ namespace Galsavio.Tests.Terminals
                 _config.OverwriteFiles = true;
                 Assert.Equal("DCS_REPLY|PUT_FILE_OK||END", terminal.Talk("DCC_CMD|PUT|b.txt,3|END"));
                 Assert.Equal("DCS_REPLY|PUT_FILE_COMPLETE||END", terminal.Talk("new"));
-                WaitFor(() => File.ReadAllText(Path.Combine(Dir("import"), "b.txt")) == "new");
+                // The reply comes before the received file ([0]name) is moved into place: wait for that without opening it.
+                WaitFor(() => !File.Exists(Path.Combine(Dir("import"), "[0]b.txt")));
+                Assert.Equal("new", File.ReadAllText(Path.Combine(Dir("import"), "b.txt")));
                 _config.OverwriteFiles = false;
                 string xml = "<?xml version=\"1.0\"?><Data><B>2</B></Data>";
                 terminal.Talk("DCC_CMD|PUT|d.xml," + xml.Length + "|END");
                 Assert.Equal("DCS_REPLY|PUT_FILE_COMPLETE||END", terminal.Talk(xml));
-                WaitFor(() => File.ReadAllText(Path.Combine(Dir("import"), "d.xml")).Contains("<B>2</B>"));
+                WaitFor(() => !File.Exists(Path.Combine(Dir("import"), "[0]d.xml")));
+                Assert.Contains("<B>2</B>", File.ReadAllText(Path.Combine(Dir("import"), "d.xml")));
                 Assert.Contains("<A>1</A>", File.ReadAllText(Path.Combine(Dir("import"), "d.xml")));
                 Assert.Equal(new[] { "b.txt", "d.xml" }, Directory.GetFiles(Dir("import")).Select(Path.GetFileName).OrderBy(x => x));
 

@@ -143,7 +143,8 @@ namespace Galsavio.Tests.Core
             {
                 using (var client = new GalsavioLicenseServer())
                 {
-                    Assert.Throws<WebException>(() => client.GetExpireDate("KEY"));
+                    // Refused at this machine's port: the client took its address from the setting
+                    Assert.Equal(WebExceptionStatus.ConnectFailure, Assert.Throws<WebException>(() => client.GetExpireDate("KEY")).Status);
                 }
             });
         }

@@ -4,7 +4,7 @@ namespace Galsavio.Communication.Center.Core.Properties {
     /// Read from the section Galsavio.Communication.Center.Core.Properties.Settings of the
     /// program's config file; the default is used when the section is missing.
     /// </summary>
-    public sealed class Settings : global::System.Configuration.ApplicationSettingsBase {
+    internal sealed class Settings : global::System.Configuration.ApplicationSettingsBase {
         
         private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
         
