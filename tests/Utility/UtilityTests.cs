@@ -19,6 +19,7 @@ namespace Galsavio.Tests.Utility
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             var settings = new LogSettings(Path.Combine(dir, "log.txt"), configured, LogFileSize.MB_2);
             var log = new LogToFile(settings);
+            ILogSettings previous = Logger.Instance.GetLogSettings();
             Logger.Instance.SetLogSettings(settings);
             Logger.Instance.Attach(log);
             try
@@ -29,7 +30,7 @@ namespace Galsavio.Tests.Utility
             finally
             {
                 Logger.Instance.Detach(log);
-                Logger.Instance.SetLogSettings(new LogSettings());
+                Logger.Instance.SetLogSettings(previous);
             }
             string text = File.ReadAllText(settings.LogFilePath);
             Directory.Delete(dir, true);
@@ -95,7 +96,7 @@ namespace Galsavio.Tests.Utility
                 Assert.Equal(file, completed.SaveFilePath);
                 Assert.Equal(content, File.ReadAllBytes(file));
                 Assert.Equal(100, progress.ProgressPercentage);
-                Assert.Equal("292.97 KB / 292.97 KB", progress.ProgressText);
+                Assert.Equal(string.Format("{0:0.##} KB / {0:0.##} KB", 300000 / 1024.0), progress.ProgressText);
 
                 completed = Download("http://127.0.0.1:" + port + "/missing.zip", file, e => { });
                 Assert.IsType<WebException>(completed.Error);
