@@ -100,9 +100,15 @@ namespace OpenNETCF.Desktop.Communication
         public event Action RAPIConnected;
         public event EventHandler<BytesTransferedEventArgs> BytesTransfered;
 
+        /// <summary>The folder that stands for the handheld's file system (HANDHELD_DEVICE_FOLDER)</summary>
+        internal static string DeviceFolder
+        {
+            get { return Environment.GetEnvironmentVariable("HANDHELD_DEVICE_FOLDER") ?? ""; }
+        }
+
         public bool DevicePresent
         {
-            get { return Directory.Exists(Environment.GetEnvironmentVariable("HANDHELD_DEVICE_FOLDER") ?? ""); }
+            get { return Directory.Exists(DeviceFolder); }
         }
 
         public void Connect(bool waitForConnect)
@@ -126,7 +132,7 @@ namespace OpenNETCF.Desktop.Communication
         {
             if (!Connected) throw new RAPIException("The device is not connected");
             string relative = devicePath.Replace('\\', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
-            return Path.Combine(Environment.GetEnvironmentVariable("HANDHELD_DEVICE_FOLDER"), relative);
+            return Path.Combine(DeviceFolder, relative);
         }
 
         public bool DeviceFileExists(string path)
@@ -225,7 +231,7 @@ namespace OpenNETCF.Desktop.Communication
 
         private static string Folder(string path)
         {
-            return Path.Combine(Environment.GetEnvironmentVariable("HANDHELD_DEVICE_FOLDER") ?? "", ".registry", path.Replace('\\', Path.DirectorySeparatorChar));
+            return Path.Combine(RAPI.DeviceFolder, ".registry", path.Replace('\\', Path.DirectorySeparatorChar));
         }
 
         public CERegistryKey OpenSubKey(string name)
