@@ -72,8 +72,8 @@ namespace BelmeVik
                 Logger.Instance.LogMessage(new LogEventArgs(LogLevel.INFO, "Stopping Auto Detection Service"));
                 if (_responseSocket != null)
                 {
-                    _responseSocket.Shutdown(SocketShutdown.Both);
-                    _responseSocket.Close();
+                    try { _responseSocket.Shutdown(SocketShutdown.Both); }
+                    finally { _responseSocket.Close(); }
                 }
                 Logger.Instance.LogMessage(new LogEventArgs(LogLevel.INFO, "Stopped Auto Detection Service OK"));
                 _isDisposed = true;

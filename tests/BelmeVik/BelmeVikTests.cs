@@ -188,10 +188,6 @@ namespace Galsavio.Tests.BelmeVik
             ServiceProxy proxy = Connect(client);
             try
             {
-                Detect(port => "FIND|" + port);
-                Assert.True(client.Notified.WaitOne(5000));
-                Assert.Equal("Auto-detection request from Client - 127.0.0.1", client.Text);
-
                 ServerConfiguration config = proxy.EndGetConfig(proxy.BeginGetConfig(null, null));
                 Assert.Equal(_port, config.ServerPort);
                 config.CommunicationType = "USB";
@@ -201,7 +197,18 @@ namespace Galsavio.Tests.BelmeVik
                 Assert.True(proxy.SetConfig(config, false));
 
                 Assert.Equal(_port + 1, proxy.EndGetConfig(proxy.BeginGetConfig(null, null)).ServerPort);
+                // The start-up detection server, which had no request yet, gives way to one with the new port;
+                // after the stop neither answers or holds the port.
                 Assert.Contains("|PORT=" + (_port + 1) + "|", Detect(port => "FIND|" + port));
+                Assert.True(client.Notified.WaitOne(5000));
+                Assert.Equal("Auto-detection request from Client - 127.0.0.1", client.Text);
+                _service.Stop();
+                using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                {
+                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                    socket.Bind(new IPEndPoint(IPAddress.Any, 8228));
+                }
+                Assert.Null(Detect(port => "FIND|" + port));
             }
             finally
             {
