@@ -66,7 +66,7 @@ namespace Communication
 
                     foreach (SerializableKeyValuePairOfStringString key in activationkeys)
                     {
-                        sw.WriteLine(EncryptionDecryption.Encrypt(key.ToString()));
+                        sw.WriteLine(EncryptionDecryption.Encrypt(key.Key + "|" + key.Value));
                     }
 
                     sw.WriteLine(EncryptionDecryption.Encrypt("Copyright Galsavio Technologies A/S - Number of Records: " + activationkeys.Length));

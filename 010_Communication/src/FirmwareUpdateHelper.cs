@@ -45,8 +45,8 @@ namespace Communication
                     // unknown models fall back to "*.*", which needs a dot in the name.
                     updatepaths.AddRange(Directory.GetDirectories(searchpath, GetSearchPattern(deviceModel), SearchOption.TopDirectoryOnly));  
 
-                    // The last entry is taken as newest, which holds only if the listing order
-                    // matches version order.
+                    // The version folders' names sort in version order, so the last one is the newest.
+                    updatepaths.Sort(StringComparer.Ordinal);
                     if (updatepaths.Count > 0)
                         return updatepaths[updatepaths.Count - 1];                    
                 }          

@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Communication;
 using DataContractLibrary;
+using Galsavio.Communication.Center.Core.GalsavioLicenseServer;
 using Galsavio.Communication.Center.License;
 using Galsavio.Communication.Center.SerialEngine;
 using Xunit;
@@ -147,6 +148,7 @@ namespace Galsavio.Tests.Terminals
             Write(Path.Combine(Dir("import"), "d.xml"), "<?xml version=\"1.0\"?><Data><A>1</A></Data>");
             Write(Path.Combine(Dir("update"), "App", "01.00.00.01", "app.exe"), "new");
             Write(Path.Combine(Dir("firmware"), "Datalogic", "Skorpio", "1.20.00.00000001", "fw.bin"), "fw");
+            Write(Path.Combine(Dir("firmware"), "Datalogic", "Skorpio", "1.08.00.00000001", "old.bin"), "old");
             Start();
             Seats("T1");
             using (var terminal = new FakeTerminal(_config, true))
@@ -188,6 +190,10 @@ namespace Galsavio.Tests.Terminals
                 Assert.Equal("DCS_ERROR|FILE_NOT_EXIST||END", terminal.Talk("DCC_CMD|UPDATE_SOFTWARE_GET|App,01.00.00.00,../../../import/b.txt|END"));
                 terminal.Send("DCC_CMD|UPDATE_SOFTWARE_START_GET|App,01.00.00.00,app.exe|END");
                 Assert.Equal("new", terminal.ReadFile(3));
+                // A DCA client's update carries its activation keys: one encrypted Key|Value line each, after the header.
+                string dca = DCAFileHandler.CreateActivationKeyFile(new[] { new SerializableKeyValuePairOfStringString { Key = "Display", Value = "NOT-A-KEY-0002" } }, "T1");
+                Assert.Equal(DCC_SerialEngine.EncryptionDecryption.Encrypt("Display|NOT-A-KEY-0002"), File.ReadAllLines(dca)[1]);
+                DCAFileHandler.DeleteActivationKeyFile(dca);
 
                 Assert.Equal("DCS_REPLY|FIRMWARE_UPDATE_AVAILABLE||END", terminal.Talk("DCC_CMD|FIRMWARE|Datalogic;Skorpio;1.10.00.00000001|END"));
                 Assert.StartsWith("DCS_REPLY|FIRMWARE_LIST|fw.bin,2,0,", terminal.Talk("DCC_CMD|GET_FIRMWARE_FILE_LIST|Datalogic;Skorpio|END"));
