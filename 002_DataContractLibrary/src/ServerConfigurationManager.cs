@@ -93,6 +93,7 @@ namespace DataContractLibrary
 				DebugLogWriter.WriteLog("Creating new server config - completed", true);
 			}
 
+			lConfig.IsDirty = false;
 			return lConfig;
 		}
 		/// <summary>

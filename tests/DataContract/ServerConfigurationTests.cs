@@ -68,6 +68,7 @@ namespace Galsavio.Tests.DataContract
             Assert.False(config.IsDirty);
 
             var read = ServerConfigurationManager.CreateServerConfiguration();
+            Assert.False(read.IsDirty);
             Assert.Equal(9000, read.ServerPort);
             Assert.Equal(config.ImportPath, read.ImportPath);
             Assert.Equal("Run", read.RegisteredRunProcessBeforeListeners.Single().Action);
