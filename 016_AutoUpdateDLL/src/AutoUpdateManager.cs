@@ -27,7 +27,8 @@ namespace AutoUpdateDLL
         public static AutoUpdateResult CheckAutoUpdate(IWebProxy proxy, string licenseKey, string machineId, string version,
                                                        bool checkLicenseExpiration, List<PluginAutoUpdateInformation> plugins)
         {
-            var result = new AutoUpdateResult();
+            // Without a newer program version the result keeps the version that was checked
+            var result = new AutoUpdateResult { Version = version };
             try
             {
                 using (var server = new GalsavioLicenseServer { Proxy = proxy })

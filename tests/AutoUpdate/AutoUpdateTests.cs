@@ -75,18 +75,19 @@ namespace Galsavio.Tests.AutoUpdate
         }
 
         [Fact]
-        public void CheckAutoUpdateAnswersIsLicenseExpiredWhenTheServerGivesAPastExpiryDate()
+        public void CheckAutoUpdateAnswersIsLicenseExpiredForAPastExpiryDateAndKeepsTheVersionWhenNoneIsNewer()
         {
             int port = Loopback.FreePort();
             using (var server = new HttpListener())
             {
                 server.Prefixes.Add("http://127.0.0.1:" + port + "/");
                 server.Start();
-                server.BeginGetContext(asyncResult =>
+                // Answers the next request with the given response element
+                Action<string> answer = element => server.BeginGetContext(asyncResult =>
                 {
                     HttpListenerResponse response = server.EndGetContext(asyncResult).Response;
                     byte[] body = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
-                        "<GetExpireDateResponse xmlns=\"GalsavioLicenseServer\"><GetExpireDateResult>01-01-2020</GetExpireDateResult></GetExpireDateResponse></soap:Body></soap:Envelope>");
+                        element + "</soap:Body></soap:Envelope>");
                     response.ContentType = "text/xml; charset=utf-8";
                     response.OutputStream.Write(body, 0, body.Length);
                     response.Close();
@@ -94,11 +95,20 @@ namespace Galsavio.Tests.AutoUpdate
 
                 WithServiceAt(port, () =>
                 {
+                    answer("<GetExpireDateResponse xmlns=\"GalsavioLicenseServer\"><GetExpireDateResult>01-01-2020</GetExpireDateResult></GetExpireDateResponse>");
                     AutoUpdateResult result = AutoUpdateManager.CheckAutoUpdate(null, "KEY", "MACHINE", "1.0.0.0", true, null);
 
                     Assert.True(result.IsLicenseExpired);
                     Assert.False(result.CouldNotReachDestination);
                     Assert.False(result.NewVersionExists);
+
+                    // No manifest: no newer program version, and the result keeps the version checked.
+                    answer("<GetManifestFileResponse xmlns=\"GalsavioLicenseServer\" />");
+                    result = AutoUpdateManager.CheckAutoUpdate(null, "KEY", "MACHINE", "1.0.0.0", false, null);
+
+                    Assert.False(result.NewVersionExists);
+                    Assert.False(result.CouldNotReachDestination);
+                    Assert.Equal("1.0.0.0", result.Version);
                 });
             }
         }
