@@ -1125,6 +1125,10 @@ namespace Communication
                 try
                 {
                     _givenFilename = "ClientLog_" + _terminalSerialNumber + "_" + DateTime.Now.ToString("ddMMyyyyHHmmss") + ".Log";
+                    if (!IsInsideFolder(_settings.ClientLogFilesPath, Path.Combine(_settings.ClientLogFilesPath, _givenFilename)))
+                    {
+                        throw new ArgumentException("The client log file name leaves the client log folder: " + _givenFilename);
+                    }
                     LocalStream = new BufferedStream(new FileStream(Path.Combine(_settings.ClientLogFilesPath, _givenFilename), System.IO.FileMode.Create, System.IO.FileAccess.Write));
                     DestinationStream = new BufferedStream(ClientSocket.GetStream());
                     StartReadDestinationFile();
@@ -1199,7 +1203,8 @@ namespace Communication
             {
                 try
                 {
-                    DestinationStream.BeginRead(Buffer, 0, Buffer.Length, OnReadDestinationFile, this);
+                    // An empty file has no bytes to wait for: the zero-byte read completes at once.
+                    DestinationStream.BeginRead(Buffer, 0, (int)Math.Min(Buffer.Length, _filesize), OnReadDestinationFile, this);
                 }
                 catch (System.IO.IOException exception)
                 {
@@ -1223,7 +1228,7 @@ namespace Communication
                     LastClientReplyTime = DateTime.Now;
                     int bytesread = DestinationStream.EndRead(asyncResult);
                     _bytesTransfered += bytesread;
-                    if (bytesread > 0)
+                    if (bytesread > 0 || _filesize == 0)
                     {
                         BytesTransfered(this, new BytesTransferedEventArgs("", _bytesTransfered, _filesize));
                         LocalStream.Write(Buffer, 0, bytesread);

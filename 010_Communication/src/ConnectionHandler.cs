@@ -73,12 +73,18 @@ namespace Communication
 			set
 			{
 				// Setting the same type again keeps the current connection; a new type shuts the
-				// old one down first, which also unhooks ProcessInfo from the file handler.
+				// old one down first, which also unhooks ProcessInfo from the file handler, and a
+				// new connection hooks it again.
 				if (_communicationType != value)
 				{
 					if (_connection != null)
 					{
 						Shutdown();
+					}
+					if (value != ServerCommunicationType.Shutdown)
+					{
+						ServerFileHandler.ProcessInfo -= _fileHandler_ProcessInfo;
+						ServerFileHandler.ProcessInfo += _fileHandler_ProcessInfo;
 					}
 					if (value == ServerCommunicationType.WIFI)
 					{
@@ -278,11 +284,11 @@ namespace Communication
 				_connection.Dispose();
 				_connection = null;
 			}
-			// The control found from the main window handle is disposed here too, so disposing
-			// this object also disposes that window.
+			// The control found from the main window handle belongs to the application, so only
+			// the reference to it is dropped.
 			if (GuiControl != null)
 			{
-				GuiControl.Dispose();
+				GuiControl = null;
 			}
 		}
 	}

@@ -45,8 +45,9 @@ namespace Communication
                     // unknown models fall back to "*.*", which needs a dot in the name.
                     updatepaths.AddRange(Directory.GetDirectories(searchpath, GetSearchPattern(deviceModel), SearchOption.TopDirectoryOnly));  
 
-                    // The version folders' names sort in version order, so the last one is the newest.
-                    updatepaths.Sort(StringComparer.Ordinal);
+                    // The version folders are sorted by version, part by part as numbers, so the last
+                    // one is the newest.
+                    updatepaths.Sort((a, b) => new System.Version(Path.GetFileName(a)).CompareTo(new System.Version(Path.GetFileName(b))));
                     if (updatepaths.Count > 0)
                         return updatepaths[updatepaths.Count - 1];                    
                 }          

@@ -211,19 +211,17 @@ namespace Communication
                             bool foundXmlDeclaration = false;
                             string root = "";
                             // The incoming file is re-serialized into a fragment without its root
-                            // element: with a leading XML declaration, the depth-0 element's name
-                            // is stored in root and its tag is not emitted, so only its children
-                            // and its closing tag are kept.
+                            // element: the depth-0 element's name is stored in root and its tag is
+                            // not emitted, so only its children and its closing tag are kept.
                             using (XmlReader reader = XmlReader.Create(Path.Combine(directory, newFile)))
                             {
                                 while (reader.Read())
                                 {
                                     if (reader.NodeType == XmlNodeType.Element)
                                     {
-                                        // A root element is dropped only when an XML declaration
-                                        // came first; without one, the root tag itself goes into
-                                        // the fragment and root stays empty.
-                                        if (foundXmlDeclaration && reader.Depth == 0)
+                                        // The root element is dropped whether or not an XML
+                                        // declaration came first.
+                                        if (reader.Depth == 0)
                                         {
                                             root = reader.Name;
                                         }
@@ -738,17 +736,21 @@ namespace Communication
 
         /// <summary>
         /// Rebuilds the import list without checksums, since the value 0 is stored for each file.
-        /// It takes no lock and lets exceptions, such as a missing import folder, reach the caller.
+        /// The list is locked while it is rebuilt, as watcher events run on several threads;
+        /// exceptions, such as a missing import folder, reach the caller.
         /// </summary>
         private void RefreshImportFileList()
         {
             DirectoryInfo info = new DirectoryInfo(_settings.ImportPath);
-            _importFileList.Clear();
-            FileInfo[] files = info.GetFiles();
-            foreach (FileInfo file in files)
+            lock (_importFileList)
             {
-                _importFileList.Add(new ServerFileInfo(file, 0));
-                
+                _importFileList.Clear();
+                FileInfo[] files = info.GetFiles();
+                foreach (FileInfo file in files)
+                {
+                    _importFileList.Add(new ServerFileInfo(file, 0));
+                    
+                }
             }
 
             _importSystemWatcher.Path = _settings.ImportPath;
@@ -761,7 +763,9 @@ namespace Communication
         /// </summary>
         private long GenerateCRCChecksumOnExportFiles(FileInfo info)
         {
-            lock (lockObject)
+            // Every caller already holds exportLock; taking lockObject here would invert the
+            // order of callers that hold lockObject and wait for exportLock.
+            lock (exportLock)
             {
                 try
                 {
@@ -769,12 +773,10 @@ namespace Communication
                     using (FileStream fs = new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         byte[] bytes = new byte[4096];
-                        while (fs.Read(bytes, 0, bytes.Length) > 0)
+                        int read;
+                        while ((read = fs.Read(bytes, 0, bytes.Length)) > 0)
                         {
-                            // The whole 4096-byte buffer is passed even when the last read returns
-                            // fewer bytes, so leftover bytes from the previous block are included
-                            // in the value.
-                            crc.Update(bytes);
+                            crc.Update(bytes, 0, read);
                         }
                         fs.Close();
                     }

@@ -20,7 +20,7 @@ namespace Communication
         private const string Dummy_FileTransferStarted = "DummyFileTransferStarted";
         private const string Dummy_FileTransferComplete = "DummyFileTransferComplete";
         private const string Dummy_Firmware_Upload_Started = "Dummy_Firmware_Upload_Started";
-        private const string Dummy_Firmware_Upload_Completed = "Dummy_Firmware_Upload_Started";
+        private const string Dummy_Firmware_Upload_Completed = "Dummy_Firmware_Upload_Completed";
 
         private const string Dummy_ErrorFile = "DummyErrorFile";
 
@@ -261,6 +261,15 @@ namespace Communication
             bool updateFile = false;
 
             _sendTransferEvents = false;
+
+            // Values that a helper file may leave out are cleared, so none is kept from the previous device.
+            _hasReceivedImportPamaters = false;
+            _hasReceivedExportParameterValue = false;
+            _importParameterValue = null;
+            _exportParameterValue = null;
+            _deviceSerialNumber = null;
+            _deviceFirmwareVersion = null;
+            _deviceSoftwareType = null;
 
             try
             {
@@ -623,6 +632,8 @@ namespace Communication
                         Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Debug, "Receiving file from Client: ", null));
                         TransferStarted(this, new TransferEventArgs("Logger.log", true, logFileSize, "Receiving file from Client: "));
                         String fileName = "ClientLog_" + _deviceSerialNumber + "_" + DateTime.Now.ToString("ddMMyyyyHHmmss") + ".Log";
+                        if (!IsPathInsideFolder(_settings.ClientLogFilesPath, Path.Combine(_settings.ClientLogFilesPath, fileName)))
+                            throw new ArgumentException("The client log file name leaves the client log folder: " + fileName);
 
                         _remoteAPI.CopyFileFromDevice(Path.Combine(_settings.ClientLogFilesPath, fileName), Path.Combine(_currentDirectoryOnTerminal, "Logger.log"));
                         Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Debug, "File Transfer completed", null));
@@ -684,7 +695,7 @@ namespace Communication
 
                     foreach (FileInformation fileInfo in _remoteAPI.EnumFiles(Path.Combine(_terminalExportPath, "*")))
                     {
-                        if (fileInfo.FileAttributes != (int)FileAttributes.Directory)
+                        if ((fileInfo.FileAttributes & (int)FileAttributes.Directory) == 0)
                         {
                             ExportFiles.Add(fileInfo);
                         }
@@ -817,7 +828,7 @@ namespace Communication
                         TransferCompleted(this, new TransferEventArgs(fileinfo.Name, false, fileinfo.Length, "File Transfer completed"));
                     }
 
-                    CreateDummyFileOnDevice(Dummy_Firmware_Upload_Started);
+                    CreateDummyFileOnDevice(Dummy_Firmware_Upload_Completed);
                 }
                 else
                 {

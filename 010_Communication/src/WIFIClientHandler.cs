@@ -37,7 +37,7 @@ namespace Communication
         private const int _connectionTimeout = 30; // seconds
         /// <summary>
         /// Static, so it is shared by every handler instance. It guards event subscription and
-        /// removal from the client list.
+        /// every change to the client list.
         /// </summary>
         private static object lockObject = new object();
 
@@ -186,8 +186,11 @@ namespace Communication
             {
                 if (_listener != null)
                 {
-                    _listener.Close();
+                    // The field is cleared before the close, so the accept that the close ends
+                    // queues no new accept on the closed socket.
+                    BaseSocket listener = _listener;
                     _listener = null;
+                    listener.Close();
                 }
             }
             catch { }
@@ -235,7 +238,7 @@ namespace Communication
 
                     client = new AsyncWIFIClient(_serverSettings, _fileHandler, client_socket, startConnection);
                     client.Finish += new EventHandler(OnClientFinished);
-                    lock (_listOfClients)
+                    lock (lockObject)
                     {
                         _listOfClients.Add(client);
                     }
@@ -293,17 +296,20 @@ namespace Communication
                 // Pauses the timer so sweeps cannot overlap. The finally block restarts it unless
                 // the handler has been disposed.
                 _clientConnectionTimer.Change(Timeout.Infinite, Timeout.Infinite);
-                int index = _listOfClients.Count - 1;
-                // Iterates backwards because RemoveClientSocket removes entries from this list.
-                for (int i = index; i >= 0; i--)
+                lock (lockObject)
                 {
-                    int secounds = DateTime.Now.AddTicks(-_listOfClients[i].LastClientReplyTime.Ticks).Second;
-
-                    //If an error occurred, or timed out and not doing update, remove socket
-                    if (_listOfClients[i].ErrorOccured || (secounds > _connectionTimeout && !_listOfClients[i].IsRunningProcess))
+                    int index = _listOfClients.Count - 1;
+                    // Iterates backwards because RemoveClientSocket removes entries from this list.
+                    for (int i = index; i >= 0; i--)
                     {
-                        _listOfClients[i].ErrorOccured = true;
-                        RemoveClientSocket(_listOfClients[i]);
+                        int secounds = (int)DateTime.Now.Subtract(_listOfClients[i].LastClientReplyTime).TotalSeconds;
+
+                        //If an error occurred, or timed out and not doing update, remove socket
+                        if (_listOfClients[i].ErrorOccured || (secounds > _connectionTimeout && !_listOfClients[i].IsRunningProcess))
+                        {
+                            _listOfClients[i].ErrorOccured = true;
+                            RemoveClientSocket(_listOfClients[i]);
+                        }
                     }
                 }
             }
@@ -327,9 +333,9 @@ namespace Communication
                 {
                     string ipAddress = client.ClientIP.ToString();
 
-                    if (_listOfClients.Contains(client))
+                    lock (lockObject)
                     {
-                        lock (lockObject)
+                        if (_listOfClients.Contains(client))
                         {
                             _listOfClients.Remove(client);
                         }

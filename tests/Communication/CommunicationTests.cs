@@ -11,6 +11,8 @@ using System.Threading;
 using Communication;
 using DataContractLibrary;
 using Galsavio.Communication.Center.Core.GalsavioLicenseServer;
+using Galsavio.Communication.Center.Core.Process;
+using Galsavio.Communication.Center.Core.Process.RunProcessObserver;
 using Galsavio.Communication.Center.License;
 using Galsavio.Communication.Center.SerialEngine;
 using Xunit;
@@ -78,6 +80,16 @@ namespace Galsavio.Tests.Terminals
             _tcp.Close();
             Client.Dispose();
         }
+    }
+
+    /// <summary>The service's run-process steps: here each step only runs what the test gives it.</summary>
+    sealed class ProcessSteps : IRunProcessObservable
+    {
+        internal Action Running = () => { };
+        public Dictionary<string, IRunProcessListener> AttachedProcessListeners { get { return null; } }
+        public void AttachRunProcessProcessListener(IRunProcessListener listener) { }
+        public void DetachRunProcessProcessListener(IRunProcessListener listener) { }
+        public void HandleRunProcess(ProcessListenerType typeToRun, ServerConfiguration settings, string importParameterValue, string exportParameterValue) { Running(); }
     }
 
     public class CommunicationTests : IDisposable
@@ -177,6 +189,10 @@ namespace Galsavio.Tests.Terminals
                 Assert.Contains("<B>2</B>", File.ReadAllText(Path.Combine(Dir("import"), "d.xml")));
                 Assert.Contains("<A>1</A>", File.ReadAllText(Path.Combine(Dir("import"), "d.xml")));
                 Assert.Equal(new[] { "b.txt", "d.xml" }, Directory.GetFiles(Dir("import")).Select(Path.GetFileName).OrderBy(x => x));
+                // An empty file: no bytes follow, so the transfer completes at once.
+                Assert.Equal("DCS_REPLY|PUT_FILE_OK||ENDDCS_REPLY|PUT_FILE_COMPLETE||END", terminal.Talk("DCC_CMD|PUT|e.txt,0|END", 2));
+                WaitFor(() => !File.Exists(Path.Combine(Dir("import"), "[0]e.txt")));
+                Assert.Equal("", File.ReadAllText(Path.Combine(Dir("import"), "e.txt")));
 
                 Assert.Equal("DCS_REPLY|SEND_LOG_FILE_YES||END", terminal.Talk("DCC_CMD|SEND_LOG_FILE_REQUEST||END"));
                 Assert.Equal("DCS_REPLY|PUT_CLIENT_LOG_FILE_OK||END", terminal.Talk("DCC_CMD|PUT_CLIENT_LOG_FILE|Logger.log,4|END"));
@@ -223,26 +239,34 @@ namespace Galsavio.Tests.Terminals
             }
         }
 
+        /// <summary>Docks a device (HANDHELD_DEVICE_FOLDER) whose client has one export file and these helper file lines
+        /// after its serial; returns the client's folder once the session is over.</summary>
+        string Dock(string exportFile, string serial, params string[] lines)
+        {
+            string device = Environment.GetEnvironmentVariable("HANDHELD_DEVICE_FOLDER"), staging = Dir("staging");
+            string app = Path.Combine(staging, "Program Files", "App");
+            Write(Path.Combine(staging, "My Documents", "DCC_HelperFile.dll"), string.Join(Environment.NewLine, new[] {
+                "\\Program Files\\App\\App.exe", "\\Program Files\\App\\Import", "\\Program Files\\App\\Export", "01.00.00.00", "App", serial }.Concat(lines)));
+            // A Display-edition client, which the code lets through without activation.
+            Write(Path.Combine(app, "Software.dll"), DCC_SerialEngine.EncryptionDecryption.Encrypt("Display"));
+            Write(Path.Combine(app, "Export", exportFile), "from device");
+            Directory.CreateDirectory(Path.Combine(app, "Import"));
+            Directory.Move(staging, device);
+            app = Path.Combine(device, "Program Files", "App");
+            WaitFor(() => File.Exists(Path.Combine(app, "DummyCommunicationComplete")));
+            return app;
+        }
+
         [Fact]
         public void UsbSessionPullsExportFilesAndPushesImportFiles()
         {
             Write(Path.Combine(Dir("export"), "s.txt"), "server");
             Start();
-            string device = Dir("device"), staging = Dir("staging");
-            string app = Path.Combine(staging, "Program Files", "App");
-            Write(Path.Combine(staging, "My Documents", "DCC_HelperFile.dll"), string.Join(Environment.NewLine,
-                "\\Program Files\\App\\App.exe", "\\Program Files\\App\\Import", "\\Program Files\\App\\Export", "01.00.00.00", "App", "T1"));
-            // A Display-edition client, which the code lets through without activation.
-            Write(Path.Combine(app, "Software.dll"), DCC_SerialEngine.EncryptionDecryption.Encrypt("Display"));
-            Write(Path.Combine(app, "Export", "e.txt"), "from device");
-            Directory.CreateDirectory(Path.Combine(app, "Import"));
-            Environment.SetEnvironmentVariable("HANDHELD_DEVICE_FOLDER", device);
+            Environment.SetEnvironmentVariable("HANDHELD_DEVICE_FOLDER", Dir("device"));
             try
             {
                 _handler.CommunicationType = ServerCommunicationType.USB;
-                Directory.Move(staging, device);
-                app = Path.Combine(device, "Program Files", "App");
-                WaitFor(() => File.Exists(Path.Combine(app, "DummyCommunicationComplete")));
+                string app = Dock("e.txt", "T1");
                 Assert.Equal("from device", File.ReadAllText(Path.Combine(Dir("import"), "e.txt")));
                 Assert.Equal("server", File.ReadAllText(Path.Combine(app, "Import", "s.txt")));
                 Assert.StartsWith("s.txt|6|", File.ReadAllText(Path.Combine(app, "Fileinfo.dat")));
@@ -256,6 +280,59 @@ namespace Galsavio.Tests.Terminals
         }
 
         [Fact]
+        public void UsbSessionsTakeNothingFromThePreviousDevice()
+        {
+            Write(Path.Combine(Dir("firmware"), "Datalogic", "Skorpio", "1.20.00.00000001", "fw.bin"), "fw");
+            Start();
+            _config.UseParameterForImportFiles = true;
+            Environment.SetEnvironmentVariable("HANDHELD_DEVICE_FOLDER", Dir("device"));
+            try
+            {
+                _handler.CommunicationType = ServerCommunicationType.USB;
+                // The first device sends an import parameter and gets a firmware update ...
+                string app = Dock("e1.txt", "T1", "OUT_PARAM1=P1", "DeviceVendor=Datalogic", "DeviceModel=Skorpio", "DeviceFirmwareVersion=1.10.00.00000001");
+                Assert.True(File.Exists(Path.Combine(Dir("import"), "P1", "e1.txt")));
+                Assert.Equal("fw", File.ReadAllText(Path.Combine(app, "Firmware", "fw.bin")));
+                Assert.True(File.Exists(Path.Combine(app, "Dummy_Firmware_Upload_Completed")));
+                Directory.Delete(Dir("device"), true);
+                Thread.Sleep(1000);
+                // ... the second sends none, so its file goes to the import folder itself.
+                Dock("e2.txt", "T2");
+                Assert.True(File.Exists(Path.Combine(Dir("import"), "e2.txt")));
+            }
+            finally
+            {
+                _handler.Shutdown();
+                Environment.SetEnvironmentVariable("HANDHELD_DEVICE_FOLDER", null);
+            }
+        }
+
+        [Fact]
+        public void RunProcessStepsAreReportedAndAnExportFolderChangeDuringOneFinishes()
+        {
+            ServerFileHandler files = Start();
+            var steps = new ProcessSteps();
+            ServerFileHandler.ObservableImplementation = steps;
+            _config.RegisteredRunProcessBeforeListeners.Add(new RegisteredListener());
+            var messages = new List<string>();
+            _handler.ProcessInfo += (s, e) => messages.Add(e.Message);
+            // A change of the connection type keeps the steps' messages coming.
+            _handler.CommunicationType = ServerCommunicationType.USB;
+            _handler.CommunicationType = ServerCommunicationType.Shutdown;
+            _handler.CommunicationType = ServerCommunicationType.USB;
+            files.HandleRunProcessBefore(false, null, null);
+            Assert.Equal(new[] { "Running Process before communication" }, messages);
+
+            // While a step runs, the export folder changes: the export list is rebuilt on another thread.
+            Write(Path.Combine(Dir("export2"), "a.txt"), "a");
+            var change = new Thread(() => _config.ExportPath = Dir("export2")) { IsBackground = true };
+            steps.Running = () => { change.Start(); Thread.Sleep(300); };
+            var step = new Thread(() => files.HandleRunProcessBefore(false, null, null)) { IsBackground = true };
+            step.Start();
+            Assert.True(step.Join(15000) && change.Join(15000));
+        }
+
+        [Fact]
         public void ServerFileHandlerAppendsReceivedFilesAndRefusesNamesLeavingTheFolder()
         {
             ServerFileHandler files = Start();
@@ -264,6 +341,11 @@ namespace Galsavio.Tests.Terminals
             files.HandleNewFileReceived(null, Dir("import"), "c.txt", "[0]c.txt", true);
             Assert.Equal("old+new", File.ReadAllText(Path.Combine(Dir("import"), "c.txt")));
             Assert.False(File.Exists(Path.Combine(Dir("import"), "[0]c.txt")));
+            // An XML file without a declaration: its root's children join the existing root too.
+            Write(Path.Combine(Dir("import"), "f.xml"), "<Data><A>1</A></Data>");
+            Write(Path.Combine(Dir("import"), "[0]f.xml"), "<Data><B>2</B></Data>");
+            files.HandleNewFileReceived(null, Dir("import"), "f.xml", "[0]f.xml", true);
+            Assert.Contains("<A>1</A><B>2</B></Data>", File.ReadAllText(Path.Combine(Dir("import"), "f.xml")));
 
             Assert.Throws<ArgumentException>(() => files.FindAvailableFilename(Dir("import"), "..", "x.txt"));
             Write(Path.Combine(Dir("import"), "[0]x.txt"), "outside");

@@ -365,6 +365,10 @@ namespace Galsavio.Communication.Center.Communication
                         }
                     }
                 }
+                else
+                {
+                    configurationToUpdate.Restore();
+                }
             }
             else
             {
