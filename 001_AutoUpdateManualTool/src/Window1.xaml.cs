@@ -212,6 +212,7 @@ namespace AutoUpdate.ManualTool
             {
                 btn_Close.IsEnabled = true;
                 btn_Update.IsEnabled = true;
+                IsBackgroundTaskRunning = false;
             }
         }
         #endregion

@@ -281,6 +281,7 @@ namespace Galsavio.Communication.Center.Proxy
             try
             {
                 bool autoResult = false;
+                bool completed = false;
                 IAsyncResult result = _proxy.BeginProcessAutoUpdate(arguments, x =>
                 {
                     try
@@ -291,9 +292,12 @@ namespace Galsavio.Communication.Center.Proxy
                     {
                         Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Error, e.Message, e));
                     }
+                    completed = true;
                 },
                                                                 null);
-                while (!result.IsCompleted)
+                // IsCompleted turns true before the callback stores the result, so the loop
+                // waits for the callback itself.
+                while (!completed)
                 {
                     Thread.Sleep(100);
                 }
@@ -375,6 +379,7 @@ namespace Galsavio.Communication.Center.Proxy
                 try
                 {
                     ServerConfiguration config = null;
+                    bool completed = false;
 
                     IAsyncResult result = _proxy.BeginGetConfig(x =>
                     {
@@ -386,11 +391,12 @@ namespace Galsavio.Communication.Center.Proxy
                         {
                             config = null;
                         }
+                        completed = true;
                     },
                                                null);
-                    // The callback may complete after IsCompleted turns true, so config is read
-                    // once the flag is set rather than from the callback thread.
-                    while (!result.IsCompleted)
+                    // IsCompleted turns true before the callback stores config, so the loop waits
+                    // for the callback itself.
+                    while (!completed)
                     {
                         Thread.Sleep(100);
                     }
@@ -413,12 +419,24 @@ namespace Galsavio.Communication.Center.Proxy
                 try
                 {
                     Dictionary<string, List<ProcessListenerAction>> result = null;
+                    bool completed = false;
 
                     // Exceptions from EndGetRegisteredRunProcessListeners are raised on the
-                    // callback thread, not caught here, and leave the result null.
+                    // callback thread, so they are caught there and leave the result null.
                     IAsyncResult res = _proxy.BeginGetRegisteredRunProcessListeners(
-                        x => { result = _proxy.EndGetRegisteredRunProcessListeners(x); }, null);
-                    while (!res.IsCompleted)
+                        x =>
+                        {
+                            try
+                            {
+                                result = _proxy.EndGetRegisteredRunProcessListeners(x);
+                            }
+                            catch
+                            {
+                                result = null;
+                            }
+                            completed = true;
+                        }, null);
+                    while (!completed)
                     {
                         Thread.Sleep(100);
                     }
@@ -540,9 +558,19 @@ namespace Galsavio.Communication.Center.Proxy
 
             try
             {
-                // Errors from EndShutdown are raised on the callback thread and are not logged.
+                // Errors from EndShutdown are raised on the callback thread and logged there.
                 _proxy.BeginShutdown(
-                    callback => _proxy.EndShutdown(callback),
+                    callback =>
+                    {
+                        try
+                        {
+                            _proxy.EndShutdown(callback);
+                        }
+                        catch (Exception e)
+                        {
+                            Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Error, e.Message, e));
+                        }
+                    },
                     null);
             }
             catch (Exception)
@@ -561,13 +589,25 @@ namespace Galsavio.Communication.Center.Proxy
             try
             {
                 bool returnVal = false;
+                bool completed = false;
                 IAsyncResult result = _proxy.BeginHandleUninstallInstallServicePlugin(
                     path,
                     serviceControllerName,
                     true,
-                    callback => { returnVal = _proxy.EndHandleUninstallInstallServicePlugin(callback); },
+                    callback =>
+                    {
+                        try
+                        {
+                            returnVal = _proxy.EndHandleUninstallInstallServicePlugin(callback);
+                        }
+                        catch (Exception e)
+                        {
+                            Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Error, e.Message, e));
+                        }
+                        completed = true;
+                    },
                     null);
-                while (!result.IsCompleted)
+                while (!completed)
                 {
                     Thread.Sleep(100);
                 }
@@ -650,13 +690,25 @@ namespace Galsavio.Communication.Center.Proxy
             try
             {
                 bool returnVal = false;
+                bool completed = false;
                 var result = _proxy.BeginHandleUninstallInstallServicePlugin(
                     path,
                     serviceControllerName,
                     false,
-                    callback => { returnVal = _proxy.EndHandleUninstallInstallServicePlugin(callback); },
+                    callback =>
+                    {
+                        try
+                        {
+                            returnVal = _proxy.EndHandleUninstallInstallServicePlugin(callback);
+                        }
+                        catch (Exception e)
+                        {
+                            Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Error, e.Message, e));
+                        }
+                        completed = true;
+                    },
                     null);
-                while (!result.IsCompleted)
+                while (!completed)
                 {
                     Thread.Sleep(100);
                 }

@@ -145,7 +145,7 @@ namespace Galsavio.Communication.Center.Utility
                         Directory.CreateDirectory(new FileInfo(_settings.LogFilePath).DirectoryName);
 
                     //Write the log to the file
-                    byte[] outputBuffer = Encoding.ASCII.GetBytes(builder.ToString());
+                    byte[] outputBuffer = Encoding.UTF8.GetBytes(builder.ToString());
                     FileStream fs = new FileStream(_settings.LogFilePath, FileMode.Append, FileAccess.Write, FileShare.Write, 8192, FileOptions.Asynchronous);
                     fs.Write(outputBuffer, 0, outputBuffer.Length);
                     if (fs != null)

@@ -91,9 +91,8 @@ namespace Galsavio.Communication.Center.Utility
         public static bool IsNetworkDrive(string drive)
         {
             // Compares DriveInfo's text, such as "C:\", with the argument case-insensitively and
-            // counts only fixed drives, so "C:" without the trailing backslash never matches and
-            // the result is false.
-            return DriveInfo.GetDrives().Where(d => d.ToString().ToLower() == drive.ToLower() && d.DriveType == DriveType.Fixed).ToList().Count == 1 ? true : false;           
+            // without a trailing backslash, so "C:" matches too, and counts only network drives.
+            return DriveInfo.GetDrives().Where(d => d.ToString().TrimEnd('\\').ToLower() == drive.TrimEnd('\\').ToLower() && d.DriveType == DriveType.Network).ToList().Count == 1 ? true : false;           
         }
         #endregion
 

@@ -146,5 +146,12 @@ namespace Galsavio.Tests.Utility
             Assert.Equal(first.Value, second.Value);
             Assert.NotEqual(first.Value, other.Value);
         }
+
+        [Fact]
+        public void IsNetworkDriveIsFalseForALocalDisk()
+        {
+            DriveInfo local = DriveInfo.GetDrives().First(d => d.DriveType == DriveType.Fixed);
+            Assert.False(ServerInformation.IsNetworkDrive(local.Name));
+        }
     }
 }

@@ -433,15 +433,15 @@ namespace Galsavio.Communication.Center.Proxy.PluginProxy
                 if (_proxy != null)
                 {
                     // Disconnect is a one-way terminating operation that ends the session. Any
-                    // failure here, such as a faulted channel, is ignored so that Dispose never
-                    // throws.
+                    // failure here, such as a faulted channel, aborts the channel instead so that
+                    // Dispose never throws.
                     _proxy.Disconnect();
                     ((IDisposable)_proxy).Dispose();
                 }
             }
             catch (Exception ex)
             {
-                
+                if (_proxy != null) _proxy.Abort();
             }
         }
 

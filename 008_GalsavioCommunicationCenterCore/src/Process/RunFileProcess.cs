@@ -67,6 +67,7 @@ namespace Galsavio.Communication.Center.Core.Process {
                 if (!process.HasExited)
                 {
                     process.Kill();
+                    process.Close();
                     throw new InvalidOperationException("Error: The process: " + filePath + " did not complete within the timeout");
                 }
                 else

@@ -12,9 +12,12 @@ namespace Galsavio.Communication.Center.Core.ServiceInterfaces
 
         public void Clear()
         {
-            if(_services != null && _services.Count > 0)
+            lock (_services)
             {
-                _services.Clear();
+                if(_services != null && _services.Count > 0)
+                {
+                    _services.Clear();
+                }
             }
         }
 

@@ -128,8 +128,8 @@ namespace Galsavio.Communication.Center.Utility.Versions
             {
                 // Non-digits are stripped first, so "2b" becomes 2 and "10rc1" becomes 101. A part
                 // with no digits becomes empty and fails to parse.
-                int v1n = int.Parse(Regex.Replace(v1._parts[i], "[^0-9.]", ""));
-                int v2n = int.Parse(Regex.Replace(v2._parts[i], "[^0-9.]", ""));
+                int v1n = int.Parse(Regex.Replace(v1._parts[i], "[^0-9]", ""));
+                int v2n = int.Parse(Regex.Replace(v2._parts[i], "[^0-9]", ""));
 
                 if(v1n > v2n)
                     return 1;

@@ -53,7 +53,7 @@ namespace Galsavio.Communication.Center.Core.Messaging.Mediator {
             object classInstance = Target;
 
             if (classInstance != null) {
-                return Delegate.CreateDelegate(delegateType, Target, this.method);
+                return Delegate.CreateDelegate(delegateType, classInstance, this.method);
             }
 
             // Null means the target has been collected, so the entry is dead and must not be

@@ -170,10 +170,15 @@ namespace Galsavio.Communication.Center.Services
                             {
                                 try
                                 {
-                                    // Setting DialogResult closes a modal window. It throws
-                                    // InvalidOperationException when the window was not shown as a
-                                    // dialog, which is why Close is the fallback.
+                                    // Setting DialogResult closes a modal window, except when it is
+                                    // the unchanged null, so a null result closes it directly. It
+                                    // throws InvalidOperationException when the window was not
+                                    // shown as a dialog, which is why Close is the fallback.
                                     win.DialogResult = e.Result;
+                                    if (e.Result == null)
+                                    {
+                                        win.Close();
+                                    }
                                 }
                                 catch (InvalidOperationException)
                                 {
