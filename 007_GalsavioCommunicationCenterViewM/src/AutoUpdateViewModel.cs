@@ -122,7 +122,7 @@ namespace Galsavio.Communication.Center.ViewModel
             hasPluginUpdate = result.PluginAutoUpdateResult != null && result.PluginAutoUpdateResult.Count != 0 && result.PluginAutoUpdateResult.FirstOrDefault(x => x.HasUpdate) != null;
             if (hasPluginUpdate)
             {
-                result.PluginAutoUpdateResult.ForEach(x => PluginUpdates.Add(x));
+                result.PluginAutoUpdateResult.Where(x => x.HasUpdate).ToList().ForEach(x => PluginUpdates.Add(x));
                 PluginGridVisibility = Visibility.Visible;
             }
             else
@@ -168,7 +168,7 @@ namespace Galsavio.Communication.Center.ViewModel
         {
             if (e.Cancelled == false && e.Error == null)
             {
-                var result = e.Result.First().GetType();
+                var result = e.Result.FirstOrDefault()?.GetType();
 
                 List<KeyValuePair<string, LineSplitArray>> serialELList = new List<KeyValuePair<string, LineSplitArray>>();
 
@@ -217,7 +217,7 @@ namespace Galsavio.Communication.Center.ViewModel
                         ZipLibrary.ZipLibrary.Unzip(file, autoUpdatepath, true);  
                     }
                 }
-                catch (ArgumentException ex)
+                catch (Exception ex)
                 {
                     return ex;
                 }
@@ -288,6 +288,7 @@ namespace Galsavio.Communication.Center.ViewModel
             }
             catch (Exception ex)
             {
+                _canExecuteInstallCommand = true;
                 Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Error, ex.Message, ex));
                 ParentWindow.InvokeIfRequired(() =>
                 {
@@ -305,6 +306,7 @@ namespace Galsavio.Communication.Center.ViewModel
                 bool result = Proxy.ProxySingleton.Instance.ProcessAutoUpdate(state.ToString());
                 if (result == false)
                 {
+                    _canExecuteInstallCommand = true;
                     ParentWindow.InvokeIfRequired(() =>
                     {
                         if (ServiceProvider.Resolve<IMessageBoxService>().ShowYesNo("It was not possible to handle the auto-update.\n\nThe user logged on Galsavio Communication Center Service does not have the required permissions.\n\nWould you like to start the Manual Update Tool?\n - This will close Galsavio Communication Center", CustomDialogIcons.Question) == CustomDialogResults.Yes)
@@ -324,6 +326,7 @@ namespace Galsavio.Communication.Center.ViewModel
             }
             catch (Exception ex)
             {
+                _canExecuteInstallCommand = true;
                 Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Error, ex.Message, ex));
                 ParentWindow.InvokeIfRequired(() =>
                 {

@@ -333,7 +333,7 @@ namespace Galsavio.Communication.Center.ViewModel
                     }
 
                     Progress = 20;
-                    DeleteFileIfExist(Path.Combine(Path.Combine(new DirectoryInfo(_backupPath).Parent.Name, "Startup"), appName + ".lnk"));
+                    DeleteFileIfExist(Path.Combine(Path.Combine("\\" + new DirectoryInfo(_backupPath).Parent.Name, "Startup"), appName + ".lnk"));
 
                     Progress = 30;
                 }
@@ -1677,10 +1677,10 @@ namespace Galsavio.Communication.Center.ViewModel
                                 
                 if (drivers == null)
                 {
-                    // MC319
+                    // MC319: no serial-class driver key to read the product from; MC319Z is named under the Symbol cradle
                     if (CERegistry.CurrentUser.OpenSubKey("\\Software\\Symbol\\MC3200Security") != null)
                     {
-                        CastDeviceModelToKnownName("MC319Z", (string)drivers.GetValue("Product"));
+                        CastDeviceModelToKnownName("MC319Z", "Symbol USB Sync Cradle");
                     }
 
                     var user = CERegistry.LocalMachine.OpenSubKey("\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\5.0\\User Agent");
@@ -1824,8 +1824,15 @@ namespace Galsavio.Communication.Center.ViewModel
 
             _remoteAPI.CreateProcess(dcDevice);
 
+            // The helper writes Done.txt when the client has ended; without it after 30 seconds the uninstall fails
+            var polls = 0;
             while (!_remoteAPI.DeviceFileExists(@"\Done.txt"))
             {
+                if (++polls > 300)
+                {
+                    _suppressEvents = false;
+                    throw new System.TimeoutException("The Galsavio Client on the device did not end in time.");
+                }
                 Thread.Sleep(100);
             }
 

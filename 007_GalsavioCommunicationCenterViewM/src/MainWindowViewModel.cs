@@ -133,8 +133,9 @@ namespace Galsavio.Communication.Center.ViewModel
             // Pages[0] is the DefaultStartupViewModel, because CreatePages adds it first.
             CurrentPage = Pages[0];
 
-            //Create Commands
-            CreateCommands();
+            //Create Commands, unless the view has already read them
+            if (_commands == null)
+                CreateCommands();
 
             ProxySingleton.Instance.CommunicationEvents += Instance_CommunicationEvents;
 

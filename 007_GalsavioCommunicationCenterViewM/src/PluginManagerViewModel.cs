@@ -108,7 +108,8 @@ namespace Galsavio.Communication.Center.ViewModel
 
             }
 
-            _pluginLicenseHandler.PluginLicenseCollectionsChanged += new EventHandler<PluginLicenseChangedEventArgs>(PluginLicenseHandler_PluginLicenseCollectionsChanged);
+            if (_pluginLicenseHandler != null)
+                _pluginLicenseHandler.PluginLicenseCollectionsChanged += new EventHandler<PluginLicenseChangedEventArgs>(PluginLicenseHandler_PluginLicenseCollectionsChanged);
 
             SetupBackgroundWorkers();
 
@@ -585,7 +586,8 @@ namespace Galsavio.Communication.Center.ViewModel
                     {
                         string filename = ExtractPluginZipFileAndGetUIPluginFilename(targetPath);
 
-                        ValidateAndCastFilePathToUIPlugin(filename);
+                        // must invoke, because the plugin's resources are loaded and bound properties are set
+                        ParentWindow.InvokeIfRequired(new Action(() => { ValidateAndCastFilePathToUIPlugin(filename); }), DispatcherPriority.Normal);
 
                         // se if the user wishes to install the plugin - If so, call the install click
                         if (InstallPluginCommand.CanExecute(null))
@@ -655,10 +657,11 @@ namespace Galsavio.Communication.Center.ViewModel
             {
                 Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Debug, "Plugin Manager: Writing plugin file to disk", null));
 
-                FileStream fileStream = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.Write);
-
-                fileStream.Write(fileByteArray, 0, fileByteArray.Length);
-                fileStream.Close();
+                using (FileStream fileStream = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.Write))
+                {
+                    fileStream.Write(fileByteArray, 0, fileByteArray.Length);
+                    fileStream.Close();
+                }
 
                 Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Debug, "Plugin Manager: Plugin file stored on disk", null));
             }
@@ -818,6 +821,9 @@ namespace Galsavio.Communication.Center.ViewModel
                     }
                 }
                 catch (TypeLoadException)
+                {
+                }
+                catch (BadImageFormatException)
                 {
                 }
             });
@@ -1104,7 +1110,15 @@ namespace Galsavio.Communication.Center.ViewModel
                     {
                         if (!_loadedUniquePluginIds.Contains(x.UniquePluginGuid))
                         {
-                            LoadUIPlugin(x);
+                            // A plugin that fails to load is reported, and the remaining plugins are still loaded
+                            try
+                            {
+                                LoadUIPlugin(x);
+                            }
+                            catch (Exception e)
+                            {
+                                ParentWindow.InvokeIfRequired(new Action(() => { _messageBoxService.ShowError(e.Message); }), DispatcherPriority.Normal);
+                            }
                         }
 
                     }
@@ -1173,7 +1187,7 @@ namespace Galsavio.Communication.Center.ViewModel
                         // Disable the associated service plugin as well
                         if (info.IsAssociatedWithWindowsService)
                         {
-                            var servicePlugin = InstalledServicePlugins.FirstOrDefault(y => info.ServiceUniquePluginGuid.Equals(y.ServiceUniquePluginGuid));
+                            var servicePlugin = InstalledServicePlugins.FirstOrDefault(y => info.ServiceUniquePluginGuid.Equals(y.UniquePluginGuid));
 
                             DisablePluginDueToError(servicePlugin, e.InnerException.Message);
                         }

@@ -86,6 +86,8 @@ namespace Galsavio.Communication.Center.ViewModel
                 }
                 catch (Exception ex)
                 {
+                    ParentWindow.InvokeIfRequired(() => { ServiceProvider.Resolve<IMessageBoxService>().ShowError(ex.Message); },
+                                                                      DispatcherPriority.Input);
                     Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Error, ex.Message, ex));
                     return null;
                 }
@@ -199,9 +201,12 @@ namespace Galsavio.Communication.Center.ViewModel
                             return;
                         }
 
-                        // A process with a null or empty action list leaves the previous action
-                        // selection unchanged.
                         CurrentSelectedAction = value.Value.Value[0];
+                    }
+                    else
+                    {
+                        // A process with a null or empty action list has no action to choose.
+                        CurrentSelectedAction = null;
                     }
                 }
             }

@@ -607,7 +607,11 @@ namespace Galsavio.Communication.Center.ViewModel
                 {
                     Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Error, ex.Message, ex));
 
-                    this._messageBoxService.ShowError(ex.Message);
+                    ViewModelBase.ParentWindow.InvokeIfRequired(
+                        new Action(() =>
+                        {
+                            this._messageBoxService.ShowError(ex.Message);
+                        }), System.Windows.Threading.DispatcherPriority.DataBind);
                 }
                 finally
                 {
@@ -758,7 +762,6 @@ namespace Galsavio.Communication.Center.ViewModel
 
         /// <summary>
         /// This covers the flags read by the radio-style bindings after a restore or import.
-        /// IsNoneLogLevel is not raised here.
         /// </summary>
         private void RaiseNotifyPropertyChanged()
         {
@@ -767,6 +770,7 @@ namespace Galsavio.Communication.Center.ViewModel
             base.NotifyPropertyChanged(_isUSBChangeArgs);
             base.NotifyPropertyChanged(_isErrorLogLevelChangeArgs);
             base.NotifyPropertyChanged(_isDebugLogLevelChangeArgs);
+            base.NotifyPropertyChanged(_isNoneLogLevelChangeArgs);
         }
 
         /// <summary>
@@ -1614,7 +1618,7 @@ namespace Galsavio.Communication.Center.ViewModel
         /// <summary>
         /// When a plugin tied to a Windows service is removed, its entries are taken out of all
         /// three lists and the configuration is applied without the success message.
-        /// SingleOrDefault throws if a list holds more than one entry with that name.
+        /// Every entry with that name is removed, as one listener may be registered with several actions.
         /// </summary>
         [MediatorMessageSink("UIPluginUninstalled", ParameterType = typeof(IUIPlugin))]
         private void UIPluginUninstalledMessageSink(IUIPlugin plugin)
@@ -1622,24 +1626,27 @@ namespace Galsavio.Communication.Center.ViewModel
             if (plugin != null && plugin.IsAssociatedWithWindowsService)
             {
                 // Before
-                var itemToRemove = Config.RegisteredRunProcessBeforeListeners.SingleOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
-                if (itemToRemove != null)
+                var itemToRemove = Config.RegisteredRunProcessBeforeListeners.FirstOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
+                while (itemToRemove != null)
                 {
                     Config.RegisteredRunProcessBeforeListeners.Remove(itemToRemove);
+                    itemToRemove = Config.RegisteredRunProcessBeforeListeners.FirstOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
                 }
 
                 // Between
-                itemToRemove = Config.RegisteredRunProcessBetweenListeners.SingleOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
-                if (itemToRemove != null)
+                itemToRemove = Config.RegisteredRunProcessBetweenListeners.FirstOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
+                while (itemToRemove != null)
                 {
                     Config.RegisteredRunProcessBetweenListeners.Remove(itemToRemove);
+                    itemToRemove = Config.RegisteredRunProcessBetweenListeners.FirstOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
                 }
 
                 // After
-                itemToRemove = Config.RegisteredRunProcessAfterListeners.SingleOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
-                if (itemToRemove != null)
+                itemToRemove = Config.RegisteredRunProcessAfterListeners.FirstOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
+                while (itemToRemove != null)
                 {
                     Config.RegisteredRunProcessAfterListeners.Remove(itemToRemove);
+                    itemToRemove = Config.RegisteredRunProcessAfterListeners.FirstOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
                 }
 
                 //--
@@ -2172,9 +2179,11 @@ namespace Galsavio.Communication.Center.ViewModel
                             {
                                 result = "The specified timeout is not valid\n\nEnsure that the range is between 0 and " + 2147483;
                             }
-
-                            // Multiply with 1000 to get it in milliseconds
-                            this.Config.RunFileProcessBeforeTimeout = RunFileProcessBeforeTimeout.ConvertToInt() * 1000;
+                            else
+                            {
+                                // Multiply with 1000 to get it in milliseconds
+                                this.Config.RunFileProcessBeforeTimeout = RunFileProcessBeforeTimeout.ConvertToInt() * 1000;
+                            }
 
                             break;
                         }
@@ -2188,9 +2197,11 @@ namespace Galsavio.Communication.Center.ViewModel
                             {
                                 result = "The specified timeout is not valid\n\nEnsure that the range is between 0 and " + 2147483;
                             }
-
-                            // Multiply with 1000 to get it in milliseconds
-                            this.Config.RunFileProcessBetweenTimeout = RunFileProcessBetweenTimeout.ConvertToInt() * 1000;
+                            else
+                            {
+                                // Multiply with 1000 to get it in milliseconds
+                                this.Config.RunFileProcessBetweenTimeout = RunFileProcessBetweenTimeout.ConvertToInt() * 1000;
+                            }
 
                             break;
                         }
@@ -2204,9 +2215,11 @@ namespace Galsavio.Communication.Center.ViewModel
                             {
                                 result = "The specified timeout is not valid\n\nEnsure that the range is between 0 and " + 2147483;
                             }
-
-                            // Multiply with 1000 to get it in milliseconds
-                            this.Config.RunFileProcessAfterTimeout = RunFileProcessAfterTimeout.ConvertToInt() * 1000;
+                            else
+                            {
+                                // Multiply with 1000 to get it in milliseconds
+                                this.Config.RunFileProcessAfterTimeout = RunFileProcessAfterTimeout.ConvertToInt() * 1000;
+                            }
 
                             break;
                         }
