@@ -170,22 +170,36 @@ namespace Updater
 
 			Console.WriteLine("Stopping Galsavio Communication Center Service");
 			//Stop Galsavio Communicaiton Center Service.
-			if (VerifyServiceExist())
+			bool serviceStopped = true;
+			try
 			{
-				StopService();
+				if (VerifyServiceExist())
+				{
+					StopService();
+				}
+				Console.WriteLine("Galsavio Communication Center Service Stopped..");
 			}
-			Console.WriteLine("Galsavio Communication Center Service Stopped..");
+			catch (Exception es)
+			{
+				serviceStopped = false;
+				WriteLine("Updater: Could not stop Galsavio Communication Center Service - " + es.Message);
+			}
 
 			WriteLine("Updater: Handle update process...");
 			Console.WriteLine("Applying update....");
 
 			//Backup current files
-			if (BackupFiles() == false)
+			if (serviceStopped == false || BackupFiles() == false)
 			{
-				//If we could not handle Backup properly we will exit 
+				//If we could not stop the service or handle Backup properly we will restart it and exit
 				Console.WriteLine("It was not possible to update Galsavio Communication Center");
                 Console.WriteLine("Press enter to continue");
                 Console.ReadLine();
+				try
+				{
+					StartService();
+				}
+				catch { }
 				Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Galsavio Communication Center.exe"));
 				Environment.Exit(-1);
 			}
@@ -272,7 +286,10 @@ namespace Updater
 
 			//Restart galsavio communication Center
 			WriteLine("Updater: Restart Galsavio Communication center");
-			WriteLine("Updater: Galsavio Communication Center was updated successfully");
+			if (_errorOccured == false)
+			{
+				WriteLine("Updater: Galsavio Communication Center was updated successfully");
+			}
 			Console.WriteLine("Update completed...");
 
 			Thread.Sleep(500);
@@ -341,12 +358,14 @@ namespace Updater
 							}
 							else
 							{
+								_errorOccured = true;
 								WriteLine("Could not delete file: " + file);
 								Console.WriteLine("Could not delete file: " + file);
 							}
 						}
 						catch (Exception e3)
 						{
+							_errorOccured = true;
 							Console.WriteLine(e3.Message);
 							WriteLine("Updater: Delete File: " + e3.Message);
 						}
@@ -359,6 +378,7 @@ namespace Updater
 						}
 						catch (Exception e4)
 						{
+							_errorOccured = true;
 							Console.WriteLine(e4.Message);
 							WriteLine("Updater: Delete File: " + e4.Message);
 						}

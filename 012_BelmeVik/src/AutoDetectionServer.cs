@@ -157,11 +157,13 @@ namespace BelmeVik
 
                 // The reply uses a new short-lived socket rather than the listening one, going to
                 // the sender's IP with the port taken from the request.
-                Socket responseSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                EndPoint epx = new IPEndPoint(((IPEndPoint)ep).Address, clientComunicationPort);
-                var outBuffer = Encoding.ASCII.GetBytes(string.Format("IP={0}|PORT={1}|MACHINENAME={2}|COMMUNICATIONTYPE={3}", _listeningIp,_listeningPort.ToString() , MachineName, _communicationType));
-                responseSocket.SendTo(outBuffer, outBuffer.Length, SocketFlags.None, epx);
-                responseSocket.Close();
+                using (Socket responseSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                {
+                    EndPoint epx = new IPEndPoint(((IPEndPoint)ep).Address, clientComunicationPort);
+                    var outBuffer = Encoding.ASCII.GetBytes(string.Format("IP={0}|PORT={1}|MACHINENAME={2}|COMMUNICATIONTYPE={3}", _listeningIp,_listeningPort.ToString() , MachineName, _communicationType));
+                    responseSocket.SendTo(outBuffer, outBuffer.Length, SocketFlags.None, epx);
+                    responseSocket.Close();
+                }
             }
             catch (ObjectDisposedException ex)
             {

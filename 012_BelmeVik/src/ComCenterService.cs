@@ -252,17 +252,25 @@ namespace BelmeVik
 
             // Zero or a negative value turns log deletion off. With 14, for example, a file
             // created 15 days ago is deleted and one created 13 days ago is kept. Only the
-            // top-level files of ClientLogFilesPath are examined.
-            if (_serverConfig.DeleteClientLogFilesOlderThanDays > 0)
+            // top-level files of ClientLogFilesPath are examined, and none while it is missing.
+            if (_serverConfig.DeleteClientLogFilesOlderThanDays > 0 && Directory.Exists(_serverConfig.ClientLogFilesPath))
             {
                 foreach (string logFile in Directory.GetFiles(_serverConfig.ClientLogFilesPath))
                 {
                     var fileInfo = new FileInfo(logFile);
                     // Uses CreationTime, not LastWriteTime. A log that is still being appended to
-                    // is deleted once it was created long enough ago.
+                    // is deleted once it was created long enough ago, unless it is held open; it
+                    // is then kept until a later clean-up.
                     if (fileInfo.CreationTime < DateTime.Now.AddDays(-_serverConfig.DeleteClientLogFilesOlderThanDays))
                     {
-                        fileInfo.Delete();
+                        try
+                        {
+                            fileInfo.Delete();
+                        }
+                        catch (IOException ex)
+                        {
+                            Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Warning, ex.Message, ex));
+                        }
                     }
                 }
             }
@@ -624,7 +632,8 @@ namespace BelmeVik
 
         /// <summary>
         /// Order matters. The connection starts before the WCF hosts, and each later step has its
-        /// own try block, so one failure does not prevent the others.
+        /// own try block, so one failure does not prevent the others. A WCF host that fails to
+        /// open stops the service, and nothing after it starts.
         /// </summary>
         protected override void OnStart(string[] args)
         {
@@ -672,6 +681,7 @@ namespace BelmeVik
                 DebugLogWriter.WriteLog("Service stopping!");
 
                 this.Stop();
+                return;
             }
 
             try

@@ -205,7 +205,7 @@ namespace BelmeVik
                          else
                          {
                              parameters = FindParameters(settings, action, importParameterValue, exportParameterValue);
-							 timeout = action.Timeout;
+							 timeout = action == null ? timeout : action.Timeout;
                          }
 
                          var LogMessage = "Running Process: " + listener.ListenerName;
@@ -231,6 +231,10 @@ namespace BelmeVik
                          Service.CallClients(Space + LogMessage);
                          try
                          {
+                             if (action == null && !(listener is RunFileProcess))
+                             {
+                                 throw new InvalidOperationException("Error running the process: " + x.ListenerName + ". The plugin has no action: " + x.Action);
+                             }
                              listener.OnRunProcessBefore(action, parameters);
                              // A false result means an error callback, KillRunningProcess, or a
                              // timeout. Each one stops all remaining listeners.
@@ -274,9 +278,9 @@ namespace BelmeVik
 							{
 								if (AttachedProcessListeners.ContainsKey(x.ListenerName))
 								{
-									// The nested call walks the list again from its first entry.
-									// Listeners already handled in this pass run once more.
-									HandleRunProcessBefore(registeredListeners, settings, importParameterValue, exportParameterValue);
+									// The nested call runs this listener alone; the outer loop
+									// then goes on with the next ones.
+									HandleRunProcessBefore(new List<RegisteredListener> { x }, settings, importParameterValue, exportParameterValue);
 									return;
 								}
 								Thread.Sleep(1000);
@@ -323,7 +327,7 @@ namespace BelmeVik
                          else
                          {
                              parameters = FindParameters(settings, action, importParameterValue, exportParameterValue);
-							 timeout = action.Timeout;
+							 timeout = action == null ? timeout : action.Timeout;
                          }
 
                          var LogMessage = "Running Process: " + listener.ListenerName;
@@ -348,6 +352,10 @@ namespace BelmeVik
                          Service.CallClients(Space + LogMessage);
                          try
                          {
+                             if (action == null && !(listener is RunFileProcess))
+                             {
+                                 throw new InvalidOperationException("Error running the process: " + x.ListenerName + ". The plugin has no action: " + x.Action);
+                             }
                              listener.OnRunProcessBetween(action, parameters);
                              if (!WaitForCompletion(x.ListenerName, timeout))
                              {
@@ -382,8 +390,8 @@ namespace BelmeVik
 							{
 								if (AttachedProcessListeners.ContainsKey(x.ListenerName))
 								{
-									// The list is walked again from its first entry.
-									HandleRunProcessBetween(registeredListeners, settings, importParameterValue, exportParameterValue);
+									// This listener alone is run; the outer loop goes on.
+									HandleRunProcessBetween(new List<RegisteredListener> { x }, settings, importParameterValue, exportParameterValue);
 									return;
 								}
 								Thread.Sleep(1000);
@@ -428,7 +436,7 @@ namespace BelmeVik
                          else
                          {
                              parameters = FindParameters(settings, action, importParameterValue, exportParameterValue);
-							 timeout = action.Timeout;
+							 timeout = action == null ? timeout : action.Timeout;
                          }
 
                          var LogMessage = "Running Process: " + listener.ListenerName;
@@ -453,6 +461,10 @@ namespace BelmeVik
                          Service.CallClients(Space + LogMessage);
                          try
                          {
+                             if (action == null && !(listener is RunFileProcess))
+                             {
+                                 throw new InvalidOperationException("Error running the process: " + x.ListenerName + ". The plugin has no action: " + x.Action);
+                             }
                              listener.OnRunProcessAfter(action, parameters);
                              if (!WaitForCompletion(x.ListenerName, timeout))
                              {
@@ -487,8 +499,8 @@ namespace BelmeVik
 							{
 								if (AttachedProcessListeners.ContainsKey(x.ListenerName))
 								{
-									// The list is walked again from its first entry.
-									HandleRunProcessAfter(registeredListeners, settings, importParameterValue, exportParameterValue);
+									// This listener alone is run; the outer loop goes on.
+									HandleRunProcessAfter(new List<RegisteredListener> { x }, settings, importParameterValue, exportParameterValue);
 									return;
 								}
 								Thread.Sleep(1000);

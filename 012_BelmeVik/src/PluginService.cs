@@ -46,8 +46,11 @@ namespace BelmeVik
             DebugLogWriter.WriteLog("PluginService Connecting.." );
 
             IPluginServiceCallback callback = OperationContext.Current.GetCallbackChannel<IPluginServiceCallback>();
-            if (!_callbacks.ContainsKey(pluginName)) _callbacks.Add(pluginName, callback);
-            else _callbacks[pluginName] = callback;
+            lock (_callbacks)
+            {
+                if (!_callbacks.ContainsKey(pluginName)) _callbacks.Add(pluginName, callback);
+                else _callbacks[pluginName] = callback;
+            }
             
             Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Info, "Plugin Connected: " + pluginName, null));
 
@@ -62,15 +65,18 @@ namespace BelmeVik
             DebugLogWriter.WriteLog("PluginService disconnecting.." );
 
             IPluginServiceCallback callback = OperationContext.Current.GetCallbackChannel<IPluginServiceCallback>();
-            if (_callbacks.ContainsValue(callback))
+            lock (_callbacks)
             {
-                string name = _callbacks.FirstOrDefault(x => x.Value == callback).Key;
-                Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Info, "Service: Disconnecting Plugin: " + name, null));
-                _callbacks.Remove(name);
-            }
-            else
-            {
-                Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Warning, "Service: Could not find disconnecting callback", null));
+                if (_callbacks.ContainsValue(callback))
+                {
+                    string name = _callbacks.FirstOrDefault(x => x.Value == callback).Key;
+                    Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Info, "Service: Disconnecting Plugin: " + name, null));
+                    _callbacks.Remove(name);
+                }
+                else
+                {
+                    Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Warning, "Service: Could not find disconnecting callback", null));
+                }
             }
 
             DebugLogWriter.WriteLog("PluginService disconnected");
@@ -86,7 +92,8 @@ namespace BelmeVik
         {
             try
             {   
-                List<KeyValuePair<string, IPluginServiceCallback>> callbacks = _callbacks.ToList();
+                List<KeyValuePair<string, IPluginServiceCallback>> callbacks;
+                lock (_callbacks) callbacks = _callbacks.ToList();
                 callbacks.ForEach(x =>
                 {
                     if (((ICommunicationObject)x.Value).State == CommunicationState.Opened)
@@ -106,7 +113,7 @@ namespace BelmeVik
                     }
                     else
                     {
-                        _callbacks.Remove(x.Key);
+                        lock (_callbacks) _callbacks.Remove(x.Key);
                     }
                 });
             }
@@ -165,14 +172,17 @@ namespace BelmeVik
             IPluginServiceCallback callback = OperationContext.Current.GetCallbackChannel<IPluginServiceCallback>();
 
             string name = "";
-            if (_callbacks.ContainsValue(callback))
+            lock (_callbacks)
             {
-                name = _callbacks.First(x => x.Value == callback).Key;
-                Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Info, "Registering Run Process Before: " + name, null));
+                if (_callbacks.ContainsValue(callback))
+                {
+                    name = _callbacks.First(x => x.Value == callback).Key;
+                    Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Info, "Registering Run Process Before: " + name, null));
+                }
             }
 
             var pluginProcessStateCallback = new PluginProcessStateCallback(actions, callback) { ListenerName = name, ServiceControllerName = serviceControllerName };
-            _registeredListeners.Add(pluginProcessStateCallback);
+            lock (_registeredListeners) _registeredListeners.Add(pluginProcessStateCallback);
             ProcessManager.Instance.AttachRunProcessProcessListener(pluginProcessStateCallback);
             DebugLogWriter.WriteLog("PluginService Attaching run process before - completed.");
         }
@@ -184,17 +194,24 @@ namespace BelmeVik
         public void DetachRunProcessProcessListener()
         {
             IPluginServiceCallback callback = OperationContext.Current.GetCallbackChannel<IPluginServiceCallback>();
-            PluginProcessStateCallback state = _registeredListeners.Find(x => x.Callback == callback);
+            PluginProcessStateCallback state;
+            lock (_registeredListeners) state = _registeredListeners.Find(x => x.Callback == callback);
             if (state != null)
             {
                 Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Info, "Unregister Run Process before: " + state.ListenerName, null));
                 ProcessManager.Instance.DetachRunProcessProcessListener(state);
-                _registeredListeners.Remove(state);
+                lock (_registeredListeners) _registeredListeners.Remove(state);
             }
-            else if (_callbacks.ContainsValue(callback))
+            else
             {
-                string name = _callbacks.First(x => x.Value == callback).Key;
-                Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Info, "Could not Unregister Run Process before: " + name, null));
+                lock (_callbacks)
+                {
+                    if (_callbacks.ContainsValue(callback))
+                    {
+                        string name = _callbacks.First(x => x.Value == callback).Key;
+                        Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Info, "Could not Unregister Run Process before: " + name, null));
+                    }
+                }
             }
         }
 

@@ -48,6 +48,7 @@ namespace BelmeVik
             DebugLogWriter.WriteLog("Connecting to service");
             IServiceCallback callback = OperationContext.Current.GetCallbackChannel<IServiceCallback>();
 
+            lock (_callbacks)
             if (!_callbacks.Contains(callback))
             {
                 _callbacks.Add(callback);                                
@@ -63,6 +64,7 @@ namespace BelmeVik
             Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Info, "Service: Disconnecting Galsavio Communication Center"));
             IServiceCallback callbackToRemove = OperationContext.Current.GetCallbackChannel<IServiceCallback>();
 
+            lock (_callbacks)
             if (_callbacks.Contains(callbackToRemove))
             {
                 _callbacks.Remove(callbackToRemove);            

@@ -123,8 +123,8 @@ namespace MobileSNGenerator
 
         private static void ExtractAppID()
         {
-            // One failure, such as an executable that is not a .NET assembly, ends the whole
-            // search with no output.
+            // An executable that is not a .NET assembly is passed over; any other failure ends
+            // the whole search with no output.
             try
             {
                 string[] files = Directory.GetFiles(currentDir, "*.exe");
@@ -135,7 +135,15 @@ namespace MobileSNGenerator
                     // differently cased file name is not skipped and gets loaded.
                     if (!str.EndsWith("updater.exe") && !str.EndsWith("MobileSNGenerator.exe"))
                     {
-                        Assembly assembly = Assembly.LoadFrom(str);
+                        Assembly assembly;
+                        try
+                        {
+                            assembly = Assembly.LoadFrom(str);
+                        }
+                        catch (BadImageFormatException)
+                        {
+                            continue;
+                        }
                         Type type = assembly.GetType("Galsavio.MobileForce.AssemblyDCIAppID", false);
                         if (type != null)
                         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Globalization;
@@ -11,8 +12,10 @@ using System.ServiceModel;
 using System.Text;
 using System.Threading;
 using ComCenterService = BelmeVik.ComCenterService;
+using ServerFileHandler = Communication.ServerFileHandler;
 using DataContractLibrary;
 using Galsavio.Communication.Center.Core.Process;
+using Galsavio.Communication.Center.Core.Process.RunProcessObserver;
 using Galsavio.Communication.Center.Proxy;
 using Galsavio.Communication.Center.SerialEngine;
 using Xunit;
@@ -42,9 +45,16 @@ namespace Galsavio.Tests.BelmeVik
                 .Invoke(info, new object[] { "LicenseType=Enterprise|MaxWIFIClients=5|IsTrial=False|IsActivated=True|IsFirstTime=False" });
             var config = new ServerConfiguration { CommunicationType = "WIFI", ServerIP = "127.0.0.1", ServerPort = port,
                 ImportPath = Path.Combine(folder, "Import"), ExportPath = Path.Combine(folder, "Export"), FirmwarePath = Path.Combine(folder, "Firmware"),
-                ClientAutoUpdatePath = Path.Combine(folder, "AutoUpdate"), ClientLogFilesPath = Path.Combine(folder, "Logs"), LogFilePath = Path.Combine(folder, "log.txt") };
+                ClientAutoUpdatePath = Path.Combine(folder, "AutoUpdate"), ClientLogFilesPath = Path.Combine(folder, "Logs"), LogFilePath = Path.Combine(folder, "log.txt"), DeleteClientLogFilesOlderThanDays = 14 };
             _service = new TestedService(info, config);
             _service.Start();
+        }
+
+        /// <summary>Attaches a listener, as a plugin does, that lists one action.</summary>
+        public void Attach(string name, string action)
+        {
+            ServerFileHandler.ObservableImplementation.AttachRunProcessProcessListener(new Plugin { ListenerName = name,
+                Actions = new List<ProcessListenerAction> { new ProcessListenerAction { Name = action } } });
         }
 
         public void Stop()
@@ -70,11 +80,20 @@ namespace Galsavio.Tests.BelmeVik
     public class Client : IServiceCallback
     {
         public readonly ManualResetEvent Notified = new ManualResetEvent(false);
-        public string Text;
-        public void Notify(string text) { Text = text; Notified.Set(); }
+        public string Text, All = "";
+        public void Notify(string text) { lock (this) All += text + "\n"; Text = text; Notified.Set(); }
         public void NotifyCommunicationEvent(CommunicationEventArgs eventArgs) { }
         public void NotifyTrialTimeExpired() { }
         public void NotifyActiveConnectionsChanged(int activeConnections) { }
+    }
+
+    public class Plugin : IRunProcessListener
+    {
+        public string ListenerName { get; set; }
+        public List<ProcessListenerAction> Actions { get; set; }
+        public void OnRunProcessBefore(ProcessListenerAction actionToRun, string parameter) { }
+        public void OnRunProcessBetween(ProcessListenerAction actionToRun, string parameter) { }
+        public void OnRunProcessAfter(ProcessListenerAction actionToRun, string parameter) { }
     }
 
     public class BelmeVikTests : IDisposable
@@ -248,6 +267,41 @@ namespace Galsavio.Tests.BelmeVik
             {
                 proxy.Abort();
             }
+        }
+
+        [Fact]
+        public void AProcessWhoseActionThePluginDoesNotListFailsWithAMessageToTheClients()
+        {
+            _service.Start(_dir, _port);
+            _service.Attach("Plugin", "Export");
+            Func<ObservableCollection<RegisteredListener>> import = () => new ObservableCollection<RegisteredListener> {
+                new RegisteredListener { ListenerName = "Plugin", Action = "Import" } };
+            var settings = new ServerConfiguration { RegisteredRunProcessBeforeListeners = import(), RegisteredRunProcessBetweenListeners = import(),
+                RegisteredRunProcessAfterListeners = import() };
+            var client = new Client();
+            ServiceProxy proxy = Connect(client);
+            try
+            {
+                foreach (var type in new[] { ProcessListenerType.Before, ProcessListenerType.Between, ProcessListenerType.After })
+                    Assert.ThrowsAny<FaultException>(() => proxy.HandleRunProcess(type.ToString(), settings, null, null));
+                string message = "Error running the process: Plugin. The plugin has no action: Import\n";
+                for (int i = 0; i < 50 && client.All.Split(new[] { message }, StringSplitOptions.None).Length < 4; i++)
+                    Thread.Sleep(100);
+                Assert.Equal(4, client.All.Split(new[] { message }, StringSplitOptions.None).Length);
+            }
+            finally
+            {
+                proxy.Abort();
+            }
+        }
+
+        [Fact]
+        public void TheCleanUpTimerStartsWithoutAClientLogFolder()
+        {
+            // A file stands where the folder would be, so it cannot be created either.
+            File.WriteAllText(Path.Combine(_dir, "Logs"), "");
+            _service.Start(_dir, _port);
+            Assert.Equal("set", _service.Field("_clientCleanupTimer"));
         }
 
         [Fact]

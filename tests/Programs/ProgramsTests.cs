@@ -1,6 +1,11 @@
 using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
+using Microsoft.CSharp;
 using Xunit;
 
 namespace Galsavio.Tests.Programs
@@ -11,6 +16,19 @@ namespace Galsavio.Tests.Programs
         {
             program.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
                 .Invoke(null, new object[] { args });
+        }
+
+        /// <summary>Runs a copy of the program in a new folder under Mono, with Enter as its input, and returns that folder.</summary>
+        static string RunCopy(string program, string args, Action<string> prepare)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "programs-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.Copy(Assembly.Load(program).Location, Path.Combine(dir, program + ".exe"));
+            prepare(dir);
+            var run = Process.Start(new ProcessStartInfo("mono", program + ".exe " + args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true });
+            run.StandardInput.WriteLine();
+            run.WaitForExit();
+            return dir;
         }
 
         [Fact]
@@ -50,6 +68,51 @@ namespace Galsavio.Tests.Programs
             }
             Assert.Contains("no arguments received", output.ToString());
             Assert.DoesNotContain("Closing Galsavio", output.ToString());
+        }
+
+        [Fact]
+        public void MobileSNGeneratorWritesTheAppIDPastAnExecutableThatIsNoProgram()
+        {
+            string dir = RunCopy("MobileSNGenerator", "", folder =>
+            {
+                new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { OutputAssembly = Path.Combine(folder, "App.exe"), GenerateExecutable = true },
+                    "[assembly: Galsavio.MobileForce.AssemblyDCIAppID(\"APP-7\")] namespace Galsavio.MobileForce { public class AssemblyDCIAppID : System.Attribute {" +
+                    " public AssemblyDCIAppID(string id) { DCIAppID = id; } public string DCIAppID { get; set; } } } class App { static void Main() { } }");
+                // Executables that are no .NET program, until one is listed before App.exe.
+                for (int i = 0; i < 100 && Directory.GetFiles(folder, "*.exe").First(f => !f.EndsWith("MobileSNGenerator.exe")).EndsWith("App.exe"); i++)
+                    File.WriteAllText(Path.Combine(folder, "Addon" + i + ".exe"), "not a program");
+            });
+            try
+            {
+                Assert.Equal("APP-7", File.ReadAllText(Path.Combine(dir, "AppID.txt")).Trim());
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void UpdaterStartsTheClientAgainWhenTheServiceCannotBeStopped()
+        {
+            // Under Mono the service control manager cannot be asked, so the service is not stopped.
+            string dir = RunCopy("Updater", "update", folder =>
+            {
+                string client = Path.Combine(folder, "Galsavio Communication Center.exe");
+                File.WriteAllText(client, "#!/bin/sh\ntouch \"$(dirname \"$0\")/started\"\n");
+                Process.Start("chmod", "+x '" + client + "'").WaitForExit();
+            });
+            try
+            {
+                for (int i = 0; i < 50 && !File.Exists(Path.Combine(dir, "started")); i++)
+                    Thread.Sleep(100);
+                Assert.True(File.Exists(Path.Combine(dir, "started")));
+                Assert.False(Directory.Exists(Path.Combine(dir, "Backup")));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
     }
 }
