@@ -282,7 +282,7 @@ namespace Galsavio.Communication.Center.Proxy
             {
                 bool autoResult = false;
                 bool completed = false;
-                IAsyncResult result = _proxy.BeginProcessAutoUpdate(arguments, x =>
+                _proxy.BeginProcessAutoUpdate(arguments, x =>
                 {
                     try
                     {
@@ -381,7 +381,7 @@ namespace Galsavio.Communication.Center.Proxy
                     ServerConfiguration config = null;
                     bool completed = false;
 
-                    IAsyncResult result = _proxy.BeginGetConfig(x =>
+                    _proxy.BeginGetConfig(x =>
                     {
                         try
                         {
@@ -423,7 +423,7 @@ namespace Galsavio.Communication.Center.Proxy
 
                     // Exceptions from EndGetRegisteredRunProcessListeners are raised on the
                     // callback thread, so they are caught there and leave the result null.
-                    IAsyncResult res = _proxy.BeginGetRegisteredRunProcessListeners(
+                    _proxy.BeginGetRegisteredRunProcessListeners(
                         x =>
                         {
                             try
@@ -590,7 +590,7 @@ namespace Galsavio.Communication.Center.Proxy
             {
                 bool returnVal = false;
                 bool completed = false;
-                IAsyncResult result = _proxy.BeginHandleUninstallInstallServicePlugin(
+                _proxy.BeginHandleUninstallInstallServicePlugin(
                     path,
                     serviceControllerName,
                     true,
@@ -691,7 +691,7 @@ namespace Galsavio.Communication.Center.Proxy
             {
                 bool returnVal = false;
                 bool completed = false;
-                var result = _proxy.BeginHandleUninstallInstallServicePlugin(
+                _proxy.BeginHandleUninstallInstallServicePlugin(
                     path,
                     serviceControllerName,
                     false,

@@ -660,7 +660,6 @@ namespace Galsavio.Communication.Center.ViewModel
                 using (FileStream fileStream = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.Write))
                 {
                     fileStream.Write(fileByteArray, 0, fileByteArray.Length);
-                    fileStream.Close();
                 }
 
                 Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Debug, "Plugin Manager: Plugin file stored on disk", null));

@@ -1626,27 +1626,21 @@ namespace Galsavio.Communication.Center.ViewModel
             if (plugin != null && plugin.IsAssociatedWithWindowsService)
             {
                 // Before
-                var itemToRemove = Config.RegisteredRunProcessBeforeListeners.FirstOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
-                while (itemToRemove != null)
+                foreach (var itemToRemove in Config.RegisteredRunProcessBeforeListeners.Where(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName).ToList())
                 {
                     Config.RegisteredRunProcessBeforeListeners.Remove(itemToRemove);
-                    itemToRemove = Config.RegisteredRunProcessBeforeListeners.FirstOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
                 }
 
                 // Between
-                itemToRemove = Config.RegisteredRunProcessBetweenListeners.FirstOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
-                while (itemToRemove != null)
+                foreach (var itemToRemove in Config.RegisteredRunProcessBetweenListeners.Where(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName).ToList())
                 {
                     Config.RegisteredRunProcessBetweenListeners.Remove(itemToRemove);
-                    itemToRemove = Config.RegisteredRunProcessBetweenListeners.FirstOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
                 }
 
                 // After
-                itemToRemove = Config.RegisteredRunProcessAfterListeners.FirstOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
-                while (itemToRemove != null)
+                foreach (var itemToRemove in Config.RegisteredRunProcessAfterListeners.Where(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName).ToList())
                 {
                     Config.RegisteredRunProcessAfterListeners.Remove(itemToRemove);
-                    itemToRemove = Config.RegisteredRunProcessAfterListeners.FirstOrDefault(x => x.ListenerName == plugin.AssociatedWindowsServiceControllerName);
                 }
 
                 //--

@@ -208,7 +208,6 @@ namespace Communication
                         if (File.Exists(Path.Combine(directory, existingFile)) && append)
                         {
                             StringBuilder existingBuilder = new StringBuilder();
-                            bool foundXmlDeclaration = false;
                             string root = "";
                             // The incoming file is re-serialized into a fragment without its root
                             // element: the depth-0 element's name is stored in root and its tag is
@@ -263,10 +262,6 @@ namespace Communication
                                     else if (reader.NodeType == XmlNodeType.Text)
                                     {
                                         existingBuilder.Append(System.Security.SecurityElement.Escape(reader.Value));
-                                    }
-                                    else if (reader.NodeType == XmlNodeType.XmlDeclaration)
-                                    {
-                                        foundXmlDeclaration = true;
                                     }
                                     else if (reader.NodeType == XmlNodeType.Whitespace)
                                     {
