@@ -426,7 +426,7 @@ namespace DataContractLibrary
 			{
 				// Enum.Parse throws on null, empty or unknown names, which all fall into the catch
 				// below.
-				LogLevel lv = (LogLevel)Enum.Parse(typeof(LogLevel), config.LogLevel);
+				Enum.Parse(typeof(LogLevel), config.LogLevel);
 			}
 			catch
 			{
@@ -451,7 +451,7 @@ namespace DataContractLibrary
 			{
 				// Enum.Parse is case-sensitive here, so a name in the wrong case counts as
 				// invalid.
-				LogFileSize size = (LogFileSize)Enum.Parse(typeof(LogFileSize), config.LogFileSize);
+				Enum.Parse(typeof(LogFileSize), config.LogFileSize);
 			}
 			catch
 			{
