@@ -128,7 +128,7 @@ namespace Galsavio.Communication.Center.Proxy
                 }
             });
             // Created stopped; KeepAliveEnabled starts it with a 30000 ms due time and period.
-            _keepAliveTimer.Change(-1, -1);
+            _keepAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         private void InnerDuplexChannel_Faulted(object sender, EventArgs e)
@@ -460,7 +460,7 @@ namespace Galsavio.Communication.Center.Proxy
             {
                 if (!value)
                 {
-                    _keepAliveTimer.Change(-1, -1);
+                    _keepAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
                 else
                 {

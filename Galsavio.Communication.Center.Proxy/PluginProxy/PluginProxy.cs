@@ -24,12 +24,12 @@ namespace Galsavio.Communication.Center.Proxy.PluginProxy
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                _connectionEvents = (ProxyEventHandler<ProxyEventArgs>)Delegate.Combine(_connectionEvents, (Delegate)value);
+                _connectionEvents = (ProxyEventHandler<ProxyEventArgs>)Delegate.Combine(_connectionEvents, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                _connectionEvents = (ProxyEventHandler<ProxyEventArgs>)Delegate.Remove(_connectionEvents, (Delegate)value);
+                _connectionEvents = (ProxyEventHandler<ProxyEventArgs>)Delegate.Remove(_connectionEvents, value);
             }
         }
 
