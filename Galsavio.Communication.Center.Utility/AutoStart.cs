@@ -20,7 +20,7 @@ namespace Galsavio.Communication.Center.Utility
                 // Resets to read-only, so inside SetAutostart the writable key must be opened
                 // before this property is read.
                 _writeAccess = false;
-                var registryKey = AutoStartRegistryKey; ;
+                var registryKey = AutoStartRegistryKey;
                 if (registryKey.GetValue("Galsavio Communication Center", null) == null)
                     return false;
                 return true;
@@ -36,8 +36,7 @@ namespace Galsavio.Communication.Center.Utility
                 {
                     // Machine-wide Run key under HKLM. Opening it writable needs administrative
                     // rights.
-                    RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\MICROSOFT\WINDOWS\CurrentVersion\Run", _writeAccess);
-                    return regKey;
+                    return Registry.LocalMachine.OpenSubKey(@"SOFTWARE\MICROSOFT\WINDOWS\CurrentVersion\Run", _writeAccess);
                 }
                 catch (SecurityException se)
                 {

@@ -24,8 +24,7 @@ namespace Galsavio.Communication.Center.Utility
             {
                 sb.AppendFormat(" - {0}\r\n", item);
             }
-            string printout = sb.ToString();
-            return printout;
+            return sb.ToString();
         }
 
         public static implicit operator LineSplitArray(string[] array)
