@@ -75,9 +75,9 @@ namespace Galsavio.Communication.Center.Utility
             if (includeCluster)
             {
                 // Read once into a local because each read of the property runs a new WMI query.
-                IEnumerable<string> ipa = ClusterServerIPAddress;
-                if (ipa != null)
-                    ipa.ToList().ForEach(x => ips.Add(x));
+                IEnumerable<string> clusterAddresses = ClusterServerIPAddress;
+                if (clusterAddresses != null)
+                    clusterAddresses.ToList().ForEach(x => ips.Add(x));
             }
 
             return ips;
@@ -200,20 +200,20 @@ namespace Galsavio.Communication.Center.Utility
         {
             get
             {
-                RegistryKey k = Registry.LocalMachine;
+                RegistryKey localMachine = Registry.LocalMachine;
                 string subKeyName = @"SOFTWARE\Microsoft\Windows CE Services";
                 string keyName = "MajorVersion";
                 try
                 {
-                    RegistryKey subKey = k.OpenSubKey(subKeyName);
+                    RegistryKey subKey = localMachine.OpenSubKey(subKeyName);
                     // A missing key or a missing MajorVersion value both count as not installed;
                     // only the value's presence matters, not its contents.
                     if (subKey == null)
                     {
                         return false;
                     }
-                    object o = subKey.GetValue(keyName);
-                    if (o == null)
+                    object value = subKey.GetValue(keyName);
+                    if (value == null)
                     {
                         return false;
                     }
