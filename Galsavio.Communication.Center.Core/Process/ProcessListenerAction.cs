@@ -1,6 +1,6 @@
 namespace Galsavio.Communication.Center.Core.Process
 {
-    #region APt
+    #region Using Directives
 
     using System.Runtime.Serialization;
 

@@ -1,6 +1,6 @@
 namespace Galsavio.Communication.Center.Core.ValueConverters
 {
-    #region APt
+    #region Using Directives
 
     using System;
     using System.Globalization;

@@ -1,6 +1,6 @@
 namespace Galsavio.Communication.Center.Core.Messaging.Mediator
 {
-    #region APt
+    #region Using Directives
 
     using System;
     using System.Collections.Generic;

@@ -1,6 +1,6 @@
 namespace Galsavio.Communication.Center.Core.Services.Default_Implementations.Test
 {
-    #region APt
+    #region Using Directives
 
     using System;
     using System.Collections.Generic;

@@ -1,6 +1,6 @@
 namespace Galsavio.Communication.Center.Services
 {
-    #region APt
+    #region Using Directives
 
     using System;
     using System.Collections.Generic;
