@@ -61,23 +61,23 @@ namespace Galsavio.Communication.Center.Core.Messaging.Mediator
                     return null;
                 }
 
-                List<WeakAction> list = map[message];
-                result = new List<Delegate>(list.Count);
+                List<WeakAction> weakActions = map[message];
+                result = new List<Delegate>(weakActions.Count);
                 // The loop walks backwards so RemoveAt does not shift entries not yet visited.
                 // Delegates therefore come back newest first.
-                for (int i = list.Count - 1; i > -1; i--)
+                for (int i = weakActions.Count - 1; i > -1; i--)
                 {
-                    WeakAction weakAction = list[i];
+                    WeakAction weakAction = weakActions[i];
                     if (!weakAction.IsAlive)
                     {
-                        list.RemoveAt(i);
+                        weakActions.RemoveAt(i);
                         continue;
                     }
                     // Each live entry becomes a delegate while the lock is held. Callers invoke
                     // them after the lock is released.
                     result.Add(weakAction.CreateAction());
                 }
-                if (list.Count == 0)
+                if (weakActions.Count == 0)
                 {
                     // A message is dropped once all its targets are collected. That call still
                     // returns an empty list, and later calls return null.
