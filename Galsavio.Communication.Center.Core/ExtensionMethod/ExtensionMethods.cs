@@ -36,8 +36,7 @@ namespace Galsavio.Communication.Center.Core.ExtensionMethod
         public static bool IsValidEmail(this string email)
         {
             Regex reg = new Regex(@"\w+([-+,']\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*");
-            System.Text.RegularExpressions.Match match = reg.Match(email);
-            return match.Success;
+            return reg.Match(email).Success;
         }
 
         public static bool IsInt(this string value)

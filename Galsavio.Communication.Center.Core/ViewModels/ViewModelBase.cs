@@ -69,20 +69,11 @@ namespace Galsavio.Communication.Center.Core.ViewModels
             // missing.
             try
             {
-                IUIVisualizerService dlgService = new Galsavio.Communication.Center.Services.WPFUIVisualizerService();
-                ServiceProvider.Add(typeof(IUIVisualizerService), dlgService);
-
-                IMessageBoxService msgBoxService = new WPFMessageBoxService();
-                ServiceProvider.Add(typeof(IMessageBoxService), msgBoxService);
-
-                IFolderBrowserService folderService = new WPFFolderBrowserService();
-                ServiceProvider.Add(typeof(IFolderBrowserService), folderService);
-
-                IOpenFileService openFileService = new WPFOpenFileService();
-                ServiceProvider.Add(typeof(IOpenFileService), openFileService);
-
-                ISaveFileService saveFileService = new WPFSaveFileService();
-                ServiceProvider.Add(typeof(ISaveFileService), saveFileService);
+                ServiceProvider.Add(typeof(IUIVisualizerService), new Galsavio.Communication.Center.Services.WPFUIVisualizerService());
+                ServiceProvider.Add(typeof(IMessageBoxService), new WPFMessageBoxService());
+                ServiceProvider.Add(typeof(IFolderBrowserService), new WPFFolderBrowserService());
+                ServiceProvider.Add(typeof(IOpenFileService), new WPFOpenFileService());
+                ServiceProvider.Add(typeof(ISaveFileService), new WPFSaveFileService());
             }
             catch (Exception exp)
             {
@@ -230,8 +221,7 @@ namespace Galsavio.Communication.Center.Core.ViewModels
             PropertyChangedEventHandler handler = PropertyChanged;
             if (handler != null)
             {
-                var e = new PropertyChangedEventArgs(propertyName);
-                handler(this, e);
+                handler(this, new PropertyChangedEventArgs(propertyName));
             }
         }
         #endregion Protected
