@@ -550,9 +550,9 @@ namespace BelmeVik
         /// <summary>
         /// The int argument is the new number of active connections.
         /// </summary>
-        private void Connection_ActiveConnectionsChanged(object sender, int EventArgs)
+        private void Connection_ActiveConnectionsChanged(object sender, int activeConnections)
         {
-            Service.NotifyActiveConnectionsChanged(EventArgs);
+            Service.NotifyActiveConnectionsChanged(activeConnections);
         }
 
 

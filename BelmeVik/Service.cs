@@ -349,9 +349,9 @@ namespace BelmeVik
             DebugLogWriter.WriteLog("Adding to firewall");
             WinXPSP2FireWall firewall = new WinXPSP2FireWall();
             firewall.Initialize();
-            bool addAppToFirewall = false;
-            firewall.IsAppEnabled(path, ref addAppToFirewall);
-            if (!addAppToFirewall)
+            bool isAppEnabled = false;
+            firewall.IsAppEnabled(path, ref isAppEnabled);
+            if (!isAppEnabled)
             {
                 firewall.AddApplication(path, name);
             }
