@@ -27,8 +27,6 @@ namespace Updater
 			{
 				var service = new ServiceController("Galsavio Communication Center Service");
 
-				var millisec1 = Environment.TickCount;
-
 				if (service.Status != ServiceControllerStatus.Stopped)
 				{
 					service.Stop();
@@ -49,8 +47,6 @@ namespace Updater
 			try
 			{
 				var service = new ServiceController("Galsavio Communication Center Service");
-
-				var millisec1 = Environment.TickCount;
 
 				if (service.Status != ServiceControllerStatus.Running)
 				{
