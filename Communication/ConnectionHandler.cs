@@ -91,14 +91,14 @@ namespace Communication
 						// ServerIP must parse as an IP address; a host name makes IPAddress.Parse
 						// throw before the type changes.
 						_connection = new WIFIClientHandler(new IPEndPoint(IPAddress.Parse(_configuration.ServerIP), _configuration.ServerPort), _configuration, ServerFileHandler, _licenseType);
-						((WIFIClientHandler)_connection).InitializeConnection();
-						((WIFIClientHandler)_connection).ActiveConnectionsChanged += Connection_ActiveConnectionsChanged;
+						_connection.InitializeConnection();
+						_connection.ActiveConnectionsChanged += Connection_ActiveConnectionsChanged;
 					}
 					else if (value == ServerCommunicationType.USB)
 					{
 						_connection = new USBConnection(_configuration, ServerFileHandler);
-						((USBConnection)_connection).InitializeConnection();
-						((USBConnection)_connection).ActiveConnectionsChanged += Connection_ActiveConnectionsChanged;
+						_connection.InitializeConnection();
+						_connection.ActiveConnectionsChanged += Connection_ActiveConnectionsChanged;
 					}
 				}
 				// Any other value leaves no connection open but is still stored as the current
