@@ -7,11 +7,11 @@ namespace Communication.CommunicationHandler
     {
         public void RegiterClient<T>(T client) where T : IRapiInterface
         {
-            if (_currentInstance != null)
+            if (_currentClient != null)
             {
-                UnRegiterClient(_currentInstance);
+                UnRegiterClient(_currentClient);
             }
-            _currentInstance = client;
+            _currentClient = client;
             RemoteAPI.ActiveSync.Answer += client.OnRAPIAnswer;
             RemoteAPI.ActiveSync.Active += client.OnRAPIActive;
             RemoteAPI.ActiveSync.Disconnect += client.OnRAPIDisconnected;
@@ -26,9 +26,9 @@ namespace Communication.CommunicationHandler
             RemoteAPI.ActiveSync.Disconnect -= client.OnRAPIDisconnected;
             RemoteAPI.RAPIConnected -= client.OnRAPIConnected;
             RemoteAPI.BytesTransfered -= client.OnRAPIBytesTransfered;
-            if (ReferenceEquals(_currentInstance, client))
+            if (ReferenceEquals(_currentClient, client))
             {
-                _currentInstance = null;
+                _currentClient = null;
             }
         }
     }

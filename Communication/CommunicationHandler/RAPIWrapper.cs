@@ -13,7 +13,7 @@ namespace Communication.CommunicationHandler
         /// </summary>
         private static RAPIWrapper _instance;
         private RAPI _remoteAPI;
-        private IRapiInterface _currentInstance;
+        private IRapiInterface _currentClient;
 
         public static RAPIWrapper Instance
         {
@@ -49,9 +49,9 @@ namespace Communication.CommunicationHandler
         {
             if (_remoteAPI != null)
             {
-                if (_currentInstance != null)
+                if (_currentClient != null)
                 {
-                    UnRegiterClient(_currentInstance);
+                    UnRegiterClient(_currentClient);
                 }
                 _remoteAPI.Dispose();
             }
