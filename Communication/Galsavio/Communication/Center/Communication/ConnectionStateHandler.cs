@@ -62,7 +62,7 @@ namespace Galsavio.Communication.Center.Communication
             {
                 //only do this once
                 _previousStatus = currentStatus;
-                OnPropertyChanged(currentStatus);
+                OnServiceStateChanged(currentStatus);
                 if (currentStatus == ServiceControllerStatus.Running)
                 {
                     // Reconnects the proxy each time the service enters Running, including after a
@@ -72,7 +72,7 @@ namespace Galsavio.Communication.Center.Communication
             }
         }
         public static event Action<ServiceControllerStatus> ServiceStateChanged;
-        private void OnPropertyChanged(ServiceControllerStatus status)
+        private void OnServiceStateChanged(ServiceControllerStatus status)
         {
             Action<ServiceControllerStatus> handler = ServiceStateChanged;
             if (handler != null)
