@@ -491,18 +491,18 @@ namespace Communication
                             Logger.Instance.LogMessage(new LogEventArgs(LogLevel.DEBUG, "Get file ok", null));
                             break;
                         case "DCC_CMD|UPDATE_SOFTWARE_START_GET|":
-                            string appName2 = protocolValues.Split(',')[0];
-                            string version2 = protocolValues.Split(',')[1];
-                            string file2 = protocolValues.Split(',')[2];
+                            string startAppName = protocolValues.Split(',')[0];
+                            string startVersion = protocolValues.Split(',')[1];
+                            string startFile = protocolValues.Split(',')[2];
 
-                            string newestVersion2 = AutoUpdateHelper.GetNewestTerminalUpdatePath(_settings.ClientAutoUpdatePath, appName2, _terminalSerialNumber);
-                            string updateFilePath2 = Path.Combine(newestVersion2, file2);
-                            if (!IsInsideFolder(newestVersion2, updateFilePath2))
+                            string startNewestVersion = AutoUpdateHelper.GetNewestTerminalUpdatePath(_settings.ClientAutoUpdatePath, startAppName, _terminalSerialNumber);
+                            string startUpdateFilePath = Path.Combine(startNewestVersion, startFile);
+                            if (!IsInsideFolder(startNewestVersion, startUpdateFilePath))
                             {
-                                throw new FileNotFoundException("File: " + file2 + " Not found");
+                                throw new FileNotFoundException("File: " + startFile + " Not found");
                             }
-                            System.IO.FileInfo updateFile = new System.IO.FileInfo(updateFilePath2);
-                            if (file2.EndsWith(".dca"))
+                            System.IO.FileInfo updateFile = new System.IO.FileInfo(startUpdateFilePath);
+                            if (startFile.EndsWith(".dca"))
                             {
                                 _filePathforCurrentUploadFile = updateFile.FullName;
                             }
@@ -958,11 +958,11 @@ namespace Communication
                 byte[] sendString = Encoding.ASCII.GetBytes(command);
                 Logger.Instance.LogMessage(new LogEventArgs(LogLevel.DEBUG, "Command sent to client: " + command, null));
                 IAsyncResult result = outputStream.BeginWrite(sendString, 0, sendString.Length,
-                    (result2) =>
+                    (writeResult) =>
                     {
                         try
                         {
-                            outputStream.EndWrite(result2);
+                            outputStream.EndWrite(writeResult);
                         }
                         catch (System.IO.IOException exception)
                         {
