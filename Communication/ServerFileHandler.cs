@@ -119,7 +119,7 @@ namespace Communication
         {
             Logger.Instance.LogMessage(new LogEventArgs(LogLevel.DEBUG, "FindFiles", null));
             Logger.Instance.LogMessage(new LogEventArgs(LogLevel.DEBUG, "FindFiles - ParameterValue: " + parameterValue, null));
-            List<ServerFileInfo> tmp = new List<ServerFileInfo>();
+            List<ServerFileInfo> files = new List<ServerFileInfo>();
             if (!string.IsNullOrEmpty(parameterValue) && _settings.UseParameterForExportFiles)
             {
                 EnsureInsideDirectory(_settings.ExportPath, Path.Combine(_settings.ExportPath, parameterValue));
@@ -127,7 +127,7 @@ namespace Communication
                 {
                     lock (exportLock)
                     {
-                        tmp.AddRange(_exportFileList.FindAll(x => { return Path.GetDirectoryName(x.FileInfo.FullName).Equals(Path.Combine(_settings.ExportPath, parameterValue), StringComparison.CurrentCultureIgnoreCase); }));
+                        files.AddRange(_exportFileList.FindAll(x => { return Path.GetDirectoryName(x.FileInfo.FullName).Equals(Path.Combine(_settings.ExportPath, parameterValue), StringComparison.CurrentCultureIgnoreCase); }));
                     }
                 }
                 else
@@ -140,11 +140,11 @@ namespace Communication
 
             lock (exportLock)
             {
-                // The name check runs against tmp while files are added, so it only removes root
+                // The name check runs against the list while files are added, so it only removes root
                 // files that clash with subfolder files.
-                tmp.AddRange(_exportFileList.FindAll(x => { return Path.GetDirectoryName(x.FileInfo.FullName).Equals(_settings.ExportPath, StringComparison.CurrentCultureIgnoreCase) && !tmp.Exists(x2 => { return x2.FileInfo.Name.Equals(x.FileInfo.Name, StringComparison.CurrentCultureIgnoreCase); }); }));
+                files.AddRange(_exportFileList.FindAll(x => { return Path.GetDirectoryName(x.FileInfo.FullName).Equals(_settings.ExportPath, StringComparison.CurrentCultureIgnoreCase) && !files.Exists(x2 => { return x2.FileInfo.Name.Equals(x.FileInfo.Name, StringComparison.CurrentCultureIgnoreCase); }); }));
             }
-            return tmp;
+            return files;
         }
 
         /// <summary>
@@ -226,8 +226,8 @@ namespace Communication
                                         }
                                         else
                                         {
-                                            string isAttribs = "";
-                                            string isName = reader.Name;
+                                            string attributes = "";
+                                            string elementName = reader.Name;
                                             bool isEmpty = reader.IsEmptyElement;
 
                                             if (reader.HasAttributes)
@@ -238,17 +238,17 @@ namespace Communication
                                                     // Attribute values are re-escaped because the reader
                                                     // returns them unescaped; without this, a quote or
                                                     // ampersand would produce invalid markup.
-                                                    isAttribs += " " + reader.Name + "=\"" + System.Security.SecurityElement.Escape(reader.Value) + "\"";
+                                                    attributes += " " + reader.Name + "=\"" + System.Security.SecurityElement.Escape(reader.Value) + "\"";
                                                 }
                                             }
 
                                             if (isEmpty)
                                             {
-                                                existingBuilder.Append("<" + isName + isAttribs + "/>");
+                                                existingBuilder.Append("<" + elementName + attributes + "/>");
                                             }
                                             else
                                             {
-                                                existingBuilder.Append("<" + isName + isAttribs + ">");
+                                                existingBuilder.Append("<" + elementName + attributes + ">");
                                             }
                                         }
                                     }
@@ -281,25 +281,25 @@ namespace Communication
                                 {
                                     if (reader.NodeType == XmlNodeType.Element)
                                     {
-                                        string isAttribs = "";
-                                        string isName = reader.Name;
+                                        string attributes = "";
+                                        string elementName = reader.Name;
                                         bool isEmpty = reader.IsEmptyElement;
                                         if (reader.HasAttributes)
                                         {
                                             for (int i = 0; i < reader.AttributeCount; i++)
                                             {
                                                 reader.MoveToAttribute(i);
-                                                isAttribs += " " + reader.Name + "=\"" + System.Security.SecurityElement.Escape(reader.Value) + "\"";
+                                                attributes += " " + reader.Name + "=\"" + System.Security.SecurityElement.Escape(reader.Value) + "\"";
                                             }
                                         }
 
                                         if (isEmpty)
                                         {
-                                            tmpBuilder.Append("<" + isName + isAttribs + "/>");
+                                            tmpBuilder.Append("<" + elementName + attributes + "/>");
                                         }
                                         else
                                         {
-                                            tmpBuilder.Append("<" + isName + isAttribs + ">");
+                                            tmpBuilder.Append("<" + elementName + attributes + ">");
                                         }
 
                                     }
