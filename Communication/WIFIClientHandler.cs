@@ -234,16 +234,16 @@ namespace Communication
 
                 if (_listener != null)
                 {
-                    BaseSocket client_socket = _listener.EndAccept(asyncResult);
+                    BaseSocket clientSocket = _listener.EndAccept(asyncResult);
 
-                    client = new AsyncWIFIClient(_serverSettings, _fileHandler, client_socket, startConnection);
+                    client = new AsyncWIFIClient(_serverSettings, _fileHandler, clientSocket, startConnection);
                     client.Finish += new EventHandler(OnClientFinished);
                     lock (lockObject)
                     {
                         _listOfClients.Add(client);
                     }
 
-                    Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Debug, string.Format("Accepted connection from: {0}", (client_socket.RemoteEndPoint as IPEndPoint).Address), null));
+                    Logger.Instance.LogMessage(new LogEventArgs(LogLevel.Debug, string.Format("Accepted connection from: {0}", (clientSocket.RemoteEndPoint as IPEndPoint).Address), null));
 
                     OnActiveConnectionsChanged(_listOfClients.Count);
 
@@ -298,14 +298,13 @@ namespace Communication
                 _clientConnectionTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 lock (lockObject)
                 {
-                    int index = _listOfClients.Count - 1;
                     // Iterates backwards because RemoveClientSocket removes entries from this list.
-                    for (int i = index; i >= 0; i--)
+                    for (int i = _listOfClients.Count - 1; i >= 0; i--)
                     {
-                        int secounds = (int)DateTime.Now.Subtract(_listOfClients[i].LastClientReplyTime).TotalSeconds;
+                        int seconds = (int)DateTime.Now.Subtract(_listOfClients[i].LastClientReplyTime).TotalSeconds;
 
                         //If an error occurred, or timed out and not doing update, remove socket
-                        if (_listOfClients[i].ErrorOccured || (secounds > _connectionTimeout && !_listOfClients[i].IsRunningProcess))
+                        if (_listOfClients[i].ErrorOccured || (seconds > _connectionTimeout && !_listOfClients[i].IsRunningProcess))
                         {
                             _listOfClients[i].ErrorOccured = true;
                             RemoveClientSocket(_listOfClients[i]);
