@@ -100,17 +100,17 @@ namespace Communication
 
 		internal static string GetNewestTerminalUpdatePath(string autoUpdatePath, string appName, string serialNumber)
 		{
-			string text = Path.Combine(autoUpdatePath, appName);
-			string text2 = Path.Combine(text, serialNumber);
-			if (Directory.Exists(text))
+			string appNamePath = Path.Combine(autoUpdatePath, appName);
+			string serialNumberPath = Path.Combine(appNamePath, serialNumber);
+			if (Directory.Exists(appNamePath))
 			{
-				List<KeyValuePair<string, Version>> list = (from x in Directory.GetDirectories(text, "??.??.??.??", SearchOption.TopDirectoryOnly)
+				List<KeyValuePair<string, Version>> list = (from x in Directory.GetDirectories(appNamePath, "??.??.??.??", SearchOption.TopDirectoryOnly)
 					select new KeyValuePair<string, Version>(x, new Version(Path.GetFileName(x)))).ToList();
 				// Folders under the terminal's serial number join the shared ones, and the highest
 				// version from either set wins.
-				if (Directory.Exists(text2))
+				if (Directory.Exists(serialNumberPath))
 				{
-					list.AddRange((from x in Directory.GetDirectories(text2, "??.??.??.??", SearchOption.TopDirectoryOnly)
+					list.AddRange((from x in Directory.GetDirectories(serialNumberPath, "??.??.??.??", SearchOption.TopDirectoryOnly)
 						select new KeyValuePair<string, Version>(x, new Version(Path.GetFileName(x)))).ToList());
 				}
 				if (list.Count > 0)
