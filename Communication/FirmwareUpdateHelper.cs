@@ -71,12 +71,12 @@ namespace Communication
         {
             // The update's version is parsed from its folder name, so that name must be a version
             // string.
-            Version versiononDevice = new Version(versionOnDevice);
+            Version deviceVersion = new Version(versionOnDevice);
             Version versionUpdate = new Version(Path.GetFileName(firmwareUpdatePath));
 
             try
             {
-                return versionUpdate > versiononDevice;
+                return versionUpdate > deviceVersion;
             }
             catch (IncompatibleVersionComparisonException)
             {

@@ -331,10 +331,10 @@ namespace Communication
 
                     if (runProcessBeforeTimeout != null)
                     {
-                        int beforeProcessBeforeTimeout = -1;
-                        if (int.TryParse(runProcessBeforeTimeout.Split(new char[] { '=' })[1], out beforeProcessBeforeTimeout))
+                        int processBeforeTimeoutOnTerminal = -1;
+                        if (int.TryParse(runProcessBeforeTimeout.Split(new char[] { '=' })[1], out processBeforeTimeoutOnTerminal))
                         {
-                            if (beforeProcessBeforeTimeout != _settings.RunFileProcessBeforeTimeout)
+                            if (processBeforeTimeoutOnTerminal != _settings.RunFileProcessBeforeTimeout)
                             {
                                 lines[lines.IndexOf(runProcessBeforeTimeout)] = "ProcessBeforeTimeout=" + _settings.RunFileProcessBeforeTimeout;
                                 updateFile = true;
@@ -346,10 +346,10 @@ namespace Communication
 
                     if (runProcessBetweenTimeout != null)
                     {
-                        int beforeProcessBetweenTimeout = -1;
-                        if (int.TryParse(runProcessBetweenTimeout.Split(new char[] { '=' })[1], out beforeProcessBetweenTimeout))
+                        int processBetweenTimeoutOnTerminal = -1;
+                        if (int.TryParse(runProcessBetweenTimeout.Split(new char[] { '=' })[1], out processBetweenTimeoutOnTerminal))
                         {
-                            if (beforeProcessBetweenTimeout != _settings.RunFileProcessBetweenTimeout)
+                            if (processBetweenTimeoutOnTerminal != _settings.RunFileProcessBetweenTimeout)
                             {
                                 lines[lines.IndexOf(runProcessBetweenTimeout)] = "ProcessBetweenTimeout=" + _settings.RunFileProcessBetweenTimeout;
                                 updateFile = true;
