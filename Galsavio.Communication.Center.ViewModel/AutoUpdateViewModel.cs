@@ -168,13 +168,11 @@ namespace Galsavio.Communication.Center.ViewModel
         {
             if (e.Cancelled == false && e.Error == null)
             {
-                var result = e.Result.FirstOrDefault()?.GetType();
+                List<KeyValuePair<string, LineSplitArray>> releaseNotes = new List<KeyValuePair<string, LineSplitArray>>();
 
-                List<KeyValuePair<string, LineSplitArray>> serialELList = new List<KeyValuePair<string, LineSplitArray>>();
-
-                foreach (var result_ in e.Result)
+                foreach (var releaseNote in e.Result)
                 {
-                    serialELList.Add(new KeyValuePair<string, LineSplitArray>(result_.Key, (LineSplitArray)result_.Value));
+                    releaseNotes.Add(new KeyValuePair<string, LineSplitArray>(releaseNote.Key, (LineSplitArray)releaseNote.Value));
                 }
                 ColumnConfig config = new ColumnConfig
                 {
@@ -184,15 +182,15 @@ namespace Galsavio.Communication.Center.ViewModel
                             new Column{Header="Note",DataField="Value"}
                         }
                 };
-                ListScreenViewModel<KeyValuePair<string, LineSplitArray>> DataGridViewModel = new ListScreenViewModel<KeyValuePair<string, LineSplitArray>>(config, serialELList, "Changelog", "\r\nChanges in the new version:");
-                ServiceProvider.Resolve<IUIVisualizerService>().ShowDialog("ListScreen", DataGridViewModel);
+                ListScreenViewModel<KeyValuePair<string, LineSplitArray>> changeLogViewModel = new ListScreenViewModel<KeyValuePair<string, LineSplitArray>>(config, releaseNotes, "Changelog", "\r\nChanges in the new version:");
+                ServiceProvider.Resolve<IUIVisualizerService>().ShowDialog("ListScreen", changeLogViewModel);
             }
             server.Dispose();
         }
 
         private void SetupBackgroundWorker()
         {
-            AutoUpdateManager man = new AutoUpdateManager();
+            AutoUpdateManager autoUpdateManager = new AutoUpdateManager();
             _backgroundWorker = new BackgroundTaskManager<Exception>(() =>
             {
                 IsBackgroundTaskRunning = true;
@@ -201,14 +199,14 @@ namespace Galsavio.Communication.Center.ViewModel
                 {
                     if (Result.NewVersionExists)
                     {
-                        man.HandleDownloadUpdate(GetProxy(), UserActivationInfo.LicenseKey, UserActivationInfo.MachineID,UserActivationInfo.CurrentInstalledVersion,
+                        autoUpdateManager.HandleDownloadUpdate(GetProxy(), UserActivationInfo.LicenseKey, UserActivationInfo.MachineID,UserActivationInfo.CurrentInstalledVersion,
                             Result.FileName);
                     }
                     if (hasPluginUpdate)
                     {
                         PluginUpdates.ToList().ForEach(
                             pluginUpdate =>
-                            man.HandleDownloadPluginUpdate(GetProxy(), UserActivationInfo.LicenseKey,
+                            autoUpdateManager.HandleDownloadPluginUpdate(GetProxy(), UserActivationInfo.LicenseKey,
                                                            UserActivationInfo.MachineID, pluginUpdate));
                     }
                     var autoUpdatepath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoUpdate");
@@ -283,8 +281,8 @@ namespace Galsavio.Communication.Center.ViewModel
             try
             {
                 Mediator.NotifyColleagues("StopAllPluginServices",true);
-                var ht = EncryptionDecryption.Encrypt("Galsavio.Communication.Center.Update\nVersion:" + Result.Version);
-                ThreadPool.QueueUserWorkItem(HandleAutoUpdate,ht);
+                var updateRequest = EncryptionDecryption.Encrypt("Galsavio.Communication.Center.Update\nVersion:" + Result.Version);
+                ThreadPool.QueueUserWorkItem(HandleAutoUpdate,updateRequest);
             }
             catch (Exception ex)
             {
