@@ -374,15 +374,15 @@ namespace Galsavio.Communication.Center.ViewModel
 
             if (DeviceModel == "Motorola MC3000" || DeviceModel == "Motorola MC2180" || DeviceModel == "Motorola MC67" || DeviceModel == "Motorola MC32N0")
             {
-                string filepath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MotorolaResources");
-                string folderPath = Path.Combine(filepath, DeviceModel);
+                string motorolaResourcesPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MotorolaResources");
+                string folderPath = Path.Combine(motorolaResourcesPath, DeviceModel);
                 string url = string.Format("http://download.vendor.example/Download/DCC/MotorolaDependencies/{0}/symbol.all.arm.cab", DeviceModel);
 
                 try
                 {
-                    if (!Directory.Exists(filepath))
+                    if (!Directory.Exists(motorolaResourcesPath))
                     {
-                        Directory.CreateDirectory(filepath);
+                        Directory.CreateDirectory(motorolaResourcesPath);
                     }
 
                     if (!Directory.Exists(folderPath))
@@ -824,16 +824,16 @@ namespace Galsavio.Communication.Center.ViewModel
 
         private void UpdateTime()
         {
-            var es = DateTime.Now;
+            var now = DateTime.Now;
             try
             {
                 DeploymentStatus = "Updating time on device.";
-                var dt = new CultureInfo("da-DK", false);
-                Thread.CurrentThread.CurrentCulture = dt;
+                var danishCulture = new CultureInfo("da-DK", false);
+                Thread.CurrentThread.CurrentCulture = danishCulture;
 
                 if (_remoteAPI.DeviceFileExists(Path.Combine(_backupPath, "UpdateHelper.exe")))
                 {
-                    _remoteAPI.CreateProcess(Path.Combine(_backupPath, "UpdateHelper.exe"), "TIME " + es.ToString("dd-MM-yyyy HH:mm:ss"));
+                    _remoteAPI.CreateProcess(Path.Combine(_backupPath, "UpdateHelper.exe"), "TIME " + now.ToString("dd-MM-yyyy HH:mm:ss"));
                 }
             }
             catch (Exception ex)
@@ -1609,11 +1609,10 @@ namespace Galsavio.Communication.Center.ViewModel
         {
             try
             {
-                double num = double.Parse(size.ToString());
-                num = num / 1024;
-                num = Math.Ceiling(num);
-                string result = num.ToString("#,0") + " KB";
-                return result;
+                double fileSize = double.Parse(size.ToString());
+                fileSize = fileSize / 1024;
+                fileSize = Math.Ceiling(fileSize);
+                return fileSize.ToString("#,0") + " KB";
             }
             catch
             {
@@ -1683,10 +1682,10 @@ namespace Galsavio.Communication.Center.ViewModel
                         CastDeviceModelToKnownName("MC319Z", "Symbol USB Sync Cradle");
                     }
 
-                    var user = CERegistry.LocalMachine.OpenSubKey("\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\5.0\\User Agent");
-                    if (identReg != null && user != null)
+                    var userAgent = CERegistry.LocalMachine.OpenSubKey("\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\5.0\\User Agent");
+                    if (identReg != null && userAgent != null)
                     {
-                        CastDeviceModelToKnownName((string) identReg.GetValue("Desc"), (string) user.GetValue("Platform"));
+                        CastDeviceModelToKnownName((string) identReg.GetValue("Desc"), (string) userAgent.GetValue("Platform"));
                     }
                 }
                 else if ((string)identReg.GetValue("Desc") == "Industrial Mobile Computer" && (string)drivers.GetValue("Product") == "Galsavio Luna")
@@ -1815,14 +1814,14 @@ namespace Galsavio.Communication.Center.ViewModel
 
         private void KillRunningGalsavioClient()
         {
-            var dcDevice = "\\KillGalsavioClient.exe";
-            var kdDevice = Path.Combine(new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName, "KillGalsavioClient.exe");
+            var deviceHelperPath = "\\KillGalsavioClient.exe";
+            var localHelperPath = Path.Combine(new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName, "KillGalsavioClient.exe");
 
             _suppressEvents = true;
             
-            _remoteAPI.CopyFileToDevice(kdDevice, dcDevice, true);
+            _remoteAPI.CopyFileToDevice(localHelperPath, deviceHelperPath, true);
 
-            _remoteAPI.CreateProcess(dcDevice);
+            _remoteAPI.CreateProcess(deviceHelperPath);
 
             // The helper writes Done.txt when the client has ended; without it after 30 seconds the uninstall fails
             var polls = 0;
@@ -1838,7 +1837,7 @@ namespace Galsavio.Communication.Center.ViewModel
 
             Thread.Sleep(2000);
 
-            _remoteAPI.DeleteDeviceFile(dcDevice);
+            _remoteAPI.DeleteDeviceFile(deviceHelperPath);
             _remoteAPI.DeleteDeviceFile(@"\Done.txt");
 
             _suppressEvents = false;
