@@ -201,8 +201,7 @@ namespace Galsavio.Communication.Center.ViewModel
         {
             if (ServerConfiguration.IsPopupEnabled)
             {
-                var taskBarItemInfo = TaskBarIcon;
-                taskBarItemInfo.InvokeIfRequired(() =>
+                TaskBarIcon.InvokeIfRequired(() =>
                 {
                     if (TaskBarIcon.CustomBalloon != null)
                     {
@@ -223,9 +222,7 @@ namespace Galsavio.Communication.Center.ViewModel
                 // is stopped so the balloon stays up while traffic continues.
                 if (args.CommunicationEventType == CommunicationEventType.TerminalConnected)
                 {
-                    var window = ParentWindow;
-
-                    window.InvokeIfRequired(() =>
+                    ParentWindow.InvokeIfRequired(() =>
                     {
                         CurrentStatus.Instance.TimeForLastConnectedClient = DateTime.Now.ToString("dd. MMMM - yyyy HH:mm:ss");
 
@@ -254,8 +251,7 @@ namespace Galsavio.Communication.Center.ViewModel
                 // disappears 3 seconds after the latest disconnect.
                 if (args.CommunicationEventType == CommunicationEventType.TerminalDisconnected)
                 {
-                    var window = ParentWindow;
-                    window.InvokeIfRequired(() =>
+                    ParentWindow.InvokeIfRequired(() =>
                     {
                         _communicationPopupTimer.Enabled = true;
                         _communicationPopupTimer.Start();
@@ -484,28 +480,26 @@ namespace Galsavio.Communication.Center.ViewModel
 
                 if (plugInsPresent == null)
                 {
-                    var window = ParentWindow;
-
                     // The page and command are added on the UI thread at DataBind priority, so
                     // bound lists are updated from the dispatcher.
-                    window.InvokeIfRequired(() =>
+                    ParentWindow.InvokeIfRequired(() =>
                     {
-                        var pluginManagerIsInstalled = new PluginManagerViewModel();
+                        var pluginManagerViewModel = new PluginManagerViewModel();
 
                         // Create command to open the pluginManager
                         Commands.Add(new KeyValuePair<string, RelayCommand>("Plugin Manager", new RelayCommand((param => ShowPluginManager()))));
 
                         // Add the pluginManager to the view
-                        Pages.Add(pluginManagerIsInstalled);
+                        Pages.Add(pluginManagerViewModel);
 
                         NotifyPropertyChanged(new PropertyChangedEventArgs("Commands"));
                         NotifyPropertyChanged(new PropertyChangedEventArgs("Pages"));
 
                         // load all known plugins
-                        pluginManagerIsInstalled.LoadInstalledPlugins();
+                        pluginManagerViewModel.LoadInstalledPlugins();
 
                         // Scan cloud for new available or updated plugins
-                        pluginManagerIsInstalled.ExecuteRefreshPluginInformationFromServer();
+                        pluginManagerViewModel.ExecuteRefreshPluginInformationFromServer();
 
                     }, System.Windows.Threading.DispatcherPriority.DataBind);
                 }
