@@ -57,8 +57,7 @@ namespace Galsavio.Communication.Center.ViewModel
 
         private void AddToList(String value)
         {
-            Window d = ViewModelBase.ParentWindow;
-            d.InvokeIfRequired(() =>
+            ViewModelBase.ParentWindow.InvokeIfRequired(() =>
             {
                 // Caps the list at 150 entries: when it is full, the oldest entry at the end is
                 // removed before the new one is inserted at the top.
@@ -112,7 +111,7 @@ namespace Galsavio.Communication.Center.ViewModel
                         using (var sw = new System.IO.StreamWriter(saveFileService.FileName, false))
                         {
                             // Writes a snapshot copy of the list, newest entry first.
-                            this._logList.ToList().ForEach(x1 => sw.WriteLine(x1.Key + " " + x1.Value));
+                            this._logList.ToList().ForEach(entry => sw.WriteLine(entry.Key + " " + entry.Value));
                         }
                     }
                     catch (Exception ex)
