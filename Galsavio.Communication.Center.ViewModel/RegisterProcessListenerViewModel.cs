@@ -16,8 +16,6 @@ using Galsavio.Communication.Center.Core.ExtensionMethod;
 using Galsavio.Communication.Center.Core.Process;
 using Galsavio.Communication.Center.Proxy;
 
-using RunFileListenerAction = Galsavio.Communication.Center.Core.Process.RunFileProcess;
-
 namespace Galsavio.Communication.Center.ViewModel
 {
     public sealed class RegisterProcessListenerViewModel : ViewModelBase
@@ -67,7 +65,7 @@ namespace Galsavio.Communication.Center.ViewModel
                     if (processes != null)
                     {
                         return new DispatcherNotifiedObservableCollection<KeyValuePair<string, List<ProcessListenerAction>>>(
-                           processes.ToList().Where(x => x.Key != RunFileListenerAction.IdentifierName));
+                           processes.ToList().Where(x => x.Key != RunFileProcess.IdentifierName));
                     }
 
 
@@ -102,11 +100,11 @@ namespace Galsavio.Communication.Center.ViewModel
                         // FirstOrDefault on a KeyValuePair returns default(KeyValuePair) with a
                         // null Key when nothing matches, which is why the check below tests Key
                         // rather than the item.
-                        var modeItem = ListWithAvailableProcesses.FirstOrDefault(x => x.Key == ItemToEdit.ListenerName);
+                        var processToEdit = ListWithAvailableProcesses.FirstOrDefault(x => x.Key == ItemToEdit.ListenerName);
 
-                        if (modeItem.Key != null)
+                        if (processToEdit.Key != null)
                         {
-                            CurrentSelectedProcess = modeItem;
+                            CurrentSelectedProcess = processToEdit;
                             HeaderText = "Change Action for - " + CurrentSelectedProcess.Value.Key;
                         }
                         else
