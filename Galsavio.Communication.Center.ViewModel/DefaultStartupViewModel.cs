@@ -276,7 +276,7 @@ namespace Galsavio.Communication.Center.ViewModel
 
         #region Event Handlers
 
-        private void Instance_ServiceStateChanged(ServiceControllerStatus obj)
+        private void Instance_ServiceStateChanged(ServiceControllerStatus status)
         {
             NotifyPropertyChanged(_currentServiceStatusChangeArgs);
             NotifyPropertyChanged(_WIFIServiceStatusImageChangeArgs);

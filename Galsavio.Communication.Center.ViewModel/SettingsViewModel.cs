@@ -254,7 +254,7 @@ namespace Galsavio.Communication.Center.ViewModel
             this.RunFileProcessAfterTimeout = (this.Config.RunFileProcessAfterTimeout / 1000).ToString();
         }
 
-        private void Instance_ServiceStateChanged(ServiceControllerStatus obj)
+        private void Instance_ServiceStateChanged(ServiceControllerStatus status)
         {
             base.NotifyPropertyChanged(_serviceStatusImageChangeArgs);
             base.NotifyPropertyChanged(_serviceStatusImageToolTipChangeArgs);
@@ -1053,39 +1053,39 @@ namespace Galsavio.Communication.Center.ViewModel
         private void UpdateRegisteredProcessListeners()
         {
             // -- Run file process before process has been checked
-            var obj = this.Config.RegisteredRunProcessBeforeListeners.FirstOrDefault(x => x.ListenerName == RunFileProcess.IdentifierName);
-            if (obj == null && this.Config.RunFileProcessBefore)
+            var runFileListener = this.Config.RegisteredRunProcessBeforeListeners.FirstOrDefault(x => x.ListenerName == RunFileProcess.IdentifierName);
+            if (runFileListener == null && this.Config.RunFileProcessBefore)
             {
                 var runProcess = new RunFileProcess();
                 this.Config.RegisteredRunProcessBeforeListeners.Add(new RegisteredListener { ListenerName = runProcess.ListenerName, Action = runProcess.Actions[0].Name });
             }
-            else if (obj != null && !this.Config.RunFileProcessBefore)
+            else if (runFileListener != null && !this.Config.RunFileProcessBefore)
             {
-                this.Config.RegisteredRunProcessBeforeListeners.Remove(obj);
+                this.Config.RegisteredRunProcessBeforeListeners.Remove(runFileListener);
             }
 
             // -- Run file process between process has been checked
-            obj = this.Config.RegisteredRunProcessBetweenListeners.FirstOrDefault(x => x.ListenerName == RunFileProcess.IdentifierName);
-            if (obj == null && this.Config.RunFileProcessBetween)
+            runFileListener = this.Config.RegisteredRunProcessBetweenListeners.FirstOrDefault(x => x.ListenerName == RunFileProcess.IdentifierName);
+            if (runFileListener == null && this.Config.RunFileProcessBetween)
             {
                 var runProcess = new RunFileProcess();
                 this.Config.RegisteredRunProcessBetweenListeners.Add(new RegisteredListener { ListenerName = runProcess.ListenerName, Action = runProcess.Actions[0].Name });
             }
-            else if (obj != null && !this.Config.RunFileProcessBetween)
+            else if (runFileListener != null && !this.Config.RunFileProcessBetween)
             {
-                this.Config.RegisteredRunProcessBetweenListeners.Remove(obj);
+                this.Config.RegisteredRunProcessBetweenListeners.Remove(runFileListener);
             }
 
             // -- Run file process after process has been checked
-            obj = this.Config.RegisteredRunProcessAfterListeners.FirstOrDefault(x => x.ListenerName == RunFileProcess.IdentifierName);
-            if (obj == null && this.Config.RunFileProcessAfter)
+            runFileListener = this.Config.RegisteredRunProcessAfterListeners.FirstOrDefault(x => x.ListenerName == RunFileProcess.IdentifierName);
+            if (runFileListener == null && this.Config.RunFileProcessAfter)
             {
                 var runProcess = new RunFileProcess();
                 this.Config.RegisteredRunProcessAfterListeners.Add(new RegisteredListener { ListenerName = runProcess.ListenerName, Action = runProcess.Actions[0].Name });
             }
-            else if (obj != null && !this.Config.RunFileProcessAfter)
+            else if (runFileListener != null && !this.Config.RunFileProcessAfter)
             {
-                this.Config.RegisteredRunProcessAfterListeners.Remove(obj);
+                this.Config.RegisteredRunProcessAfterListeners.Remove(runFileListener);
             }
         }
 
@@ -1564,14 +1564,14 @@ namespace Galsavio.Communication.Center.ViewModel
             /// </summary>
             public RelayCommand DoubleClickRunProcessListenersCommand { get; set; }
 
-            private bool CanExecuteDoubleClickRunProcessListenersCommand(object tmp)
+            private bool CanExecuteDoubleClickRunProcessListenersCommand(object listenerTypeName)
             {
-                return this.GetSelectedItemByType(tmp) != null;
+                return this.GetSelectedItemByType(listenerTypeName) != null;
             }
 
-            private void ExecuteDoubleClickRunProcessListenersCommand(object tmp)
+            private void ExecuteDoubleClickRunProcessListenersCommand(object listenerTypeName)
             {
-                RegisteredListener selectedItem = this.GetSelectedItemByType(tmp);
+                RegisteredListener selectedItem = this.GetSelectedItemByType(listenerTypeName);
 
                 //--
                 // Is it the Run File Process
@@ -1583,8 +1583,8 @@ namespace Galsavio.Communication.Center.ViewModel
                 else
                 {
                     // The list type is remembered so that the edit message sink later looks in the
-                    // same list. tmp has to be the name of a ProcessListenerType value.
-                    this._processListenerTypeToRegister = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), tmp.ToString());
+                    // same list. listenerTypeName has to be the name of a ProcessListenerType value.
+                    this._processListenerTypeToRegister = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), listenerTypeName.ToString());
 
                     this._registerProcessListenerVM.GetAvailableRunProcessListeners();
                     this._registerProcessListenerVM.ItemToEdit = selectedItem;
@@ -1599,12 +1599,12 @@ namespace Galsavio.Communication.Center.ViewModel
             /// </summary>
             public RelayCommand RegisterRunProcessCommand { get; set; }
 
-            private void ExecuteRegisterRunProcessCommand(object tmp)
+            private void ExecuteRegisterRunProcessCommand(object listenerTypeName)
             {
                 // The list type is remembered for RegisterRunProcessListenerMessageSink. The popup
                 // view model is shared and reused, so its mode and selection are reset before it
                 // is shown.
-                this._processListenerTypeToRegister = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), tmp.ToString());
+                this._processListenerTypeToRegister = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), listenerTypeName.ToString());
 
                 this._registerProcessListenerVM.GetAvailableRunProcessListeners();
                 this._registerProcessListenerVM.CurrentViewMode = ViewMode.Create;
@@ -1656,9 +1656,9 @@ namespace Galsavio.Communication.Center.ViewModel
             /// </summary>
             public RelayCommand UnregisterRunProcessCommand { get; set; }
 
-            private bool CanExecuteUnregisterRunProcessCommand(object tmp)
+            private bool CanExecuteUnregisterRunProcessCommand(object listenerTypeName)
             {
-                return this.GetSelectedItemByType(tmp) != null;
+                return this.GetSelectedItemByType(listenerTypeName) != null;
             }
 
             /// <summary>
@@ -1666,9 +1666,9 @@ namespace Galsavio.Communication.Center.ViewModel
             /// confirmation dialog first and then an error. The item removed is the current
             /// selection of the given list.
             /// </summary>
-            private void ExecuteUnregisterRunProcessCommand(object tmp)
+            private void ExecuteUnregisterRunProcessCommand(object listenerTypeName)
             {
-                ProcessListenerType pType = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), tmp.ToString());
+                ProcessListenerType pType = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), listenerTypeName.ToString());
                 RegisteredListener selectedItem = this.GetSelectedItemByType(pType);
 
                 var result = this._messageBoxService.ShowYesNo("Are you sure you want to remove the selected item: " + selectedItem.ListenerName, CustomDialogIcons.Question);
@@ -1723,9 +1723,9 @@ namespace Galsavio.Communication.Center.ViewModel
             /// The up move is allowed only when an item is selected, the list has at least two
             /// entries, and the item is not already first.
             /// </summary>
-            private bool CanExecuteMoveRegisteredProcessUpCommand(object tmp)
+            private bool CanExecuteMoveRegisteredProcessUpCommand(object listenerTypeName)
             {
-                ProcessListenerType pType = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), tmp.ToString());
+                ProcessListenerType pType = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), listenerTypeName.ToString());
 
                 switch (pType)
                 {
@@ -1747,10 +1747,10 @@ namespace Galsavio.Communication.Center.ViewModel
             /// 1 is a valid slot. For example, the item at index 2 of [a, b, c] ends at index 1:
             /// [a, c, b].
             /// </summary>
-            private void ExecuteMoveRegisteredProcessUpCommand(object tmp)
+            private void ExecuteMoveRegisteredProcessUpCommand(object listenerTypeName)
             {
-                var listeners = this.GetRegisteredProcessesByType(tmp);
-                RegisteredListener selectedItem = this.GetSelectedItemByType(tmp);
+                var listeners = this.GetRegisteredProcessesByType(listenerTypeName);
+                RegisteredListener selectedItem = this.GetSelectedItemByType(listenerTypeName);
 
                 try
                 {
@@ -1760,7 +1760,7 @@ namespace Galsavio.Communication.Center.ViewModel
                     listeners.RemoveAt(index);
                     listeners.Insert(index - 1, selectedItem);
 
-                    this.SetSelectedItem(tmp, selectedItem);
+                    this.SetSelectedItem(listenerTypeName, selectedItem);
                 }
                 catch (Exception ex)
                 {
@@ -1783,9 +1783,9 @@ namespace Galsavio.Communication.Center.ViewModel
             /// The down move is allowed only when an item is selected, the list has at least two
             /// entries, and the item is not already last.
             /// </summary>
-            private bool CanExecuteMoveRegisteredProcessDownCommand(object tmp)
+            private bool CanExecuteMoveRegisteredProcessDownCommand(object listenerTypeName)
             {
-                ProcessListenerType pType = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), tmp.ToString());
+                ProcessListenerType pType = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), listenerTypeName.ToString());
 
                 switch (pType)
                 {
@@ -1807,10 +1807,10 @@ namespace Galsavio.Communication.Center.ViewModel
             /// After RemoveAt, index + 1 is at most the new Count, which is a valid position for
             /// Insert.
             /// </summary>
-            private void ExecuteMoveRegisteredProcessDownCommand(object tmp)
+            private void ExecuteMoveRegisteredProcessDownCommand(object listenerTypeName)
             {
-                var listeners = this.GetRegisteredProcessesByType(tmp);
-                RegisteredListener selectedItem = this.GetSelectedItemByType(tmp);
+                var listeners = this.GetRegisteredProcessesByType(listenerTypeName);
+                RegisteredListener selectedItem = this.GetSelectedItemByType(listenerTypeName);
 
                 try
                 {
@@ -1818,7 +1818,7 @@ namespace Galsavio.Communication.Center.ViewModel
                     listeners.RemoveAt(index);
                     listeners.Insert(index + 1, selectedItem);
 
-                    this.SetSelectedItem(tmp, selectedItem);
+                    this.SetSelectedItem(listenerTypeName, selectedItem);
                 }
                 catch (Exception ex)
                 {
@@ -1835,12 +1835,12 @@ namespace Galsavio.Communication.Center.ViewModel
             #region [Helpers]
 
                 /// <summary>
-                /// tmp is the command parameter and is parsed by name, so it must match a
+                /// listenerTypeName is the command parameter and is parsed by name, so it must match a
                 /// ProcessListenerType member exactly. Otherwise Enum.Parse throws.
                 /// </summary>
-                private RegisteredListener GetSelectedItemByType(object tmp)
+                private RegisteredListener GetSelectedItemByType(object listenerTypeName)
                 {
-                    ProcessListenerType pType = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), tmp.ToString());
+                    ProcessListenerType pType = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), listenerTypeName.ToString());
 
                     return this.GetSelectedItemByType(pType);
                 }
@@ -1862,9 +1862,9 @@ namespace Galsavio.Communication.Center.ViewModel
                     return null;
                 }
 
-                private void SetSelectedItem(object tmp, RegisteredListener value)
+                private void SetSelectedItem(object listenerTypeName, RegisteredListener value)
                 {
-                    ProcessListenerType pType = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), tmp.ToString());
+                    ProcessListenerType pType = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), listenerTypeName.ToString());
 
                     this.SetSelectedItem(pType, value);
                 }
@@ -1887,9 +1887,9 @@ namespace Galsavio.Communication.Center.ViewModel
                     }
                 }
 
-                private ObservableCollection<RegisteredListener> GetRegisteredProcessesByType(object tmp)
+                private ObservableCollection<RegisteredListener> GetRegisteredProcessesByType(object listenerTypeName)
                 {
-                    ProcessListenerType pType = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), tmp.ToString());
+                    ProcessListenerType pType = (ProcessListenerType)Enum.Parse(typeof(ProcessListenerType), listenerTypeName.ToString());
 
                     return GetRegisterededProcessesByType(pType);
                 }
