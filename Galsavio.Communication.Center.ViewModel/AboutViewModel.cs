@@ -132,8 +132,7 @@ namespace Galsavio.Communication.Center.ViewModel
                         PluginLicenseHandler.InstalledPlugins_Static.Where(x => x.IsWindowsService == false).ToList().ForEach(x => plugins.Add(new AutoUpdateDLL.com.galsavio.www.PluginAutoUpdateInformation { PluginId = x.DecryptedModuleId, Version = x.PluginVersion, PluginName = x.PluginName }));
                     }
 
-                    var result = AutoUpdateManager.CheckAutoUpdate(GetProxy(), UserActivationInfo.LicenseKey, UserActivationInfo.MachineID, UserActivationInfo.CurrentInstalledVersion, true, plugins);
-                    return result;
+                    return AutoUpdateManager.CheckAutoUpdate(GetProxy(), UserActivationInfo.LicenseKey, UserActivationInfo.MachineID, UserActivationInfo.CurrentInstalledVersion, true, plugins);
                 }
                 catch (Exception ex)
                 {
