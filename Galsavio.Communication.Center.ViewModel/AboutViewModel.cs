@@ -132,7 +132,8 @@ namespace Galsavio.Communication.Center.ViewModel
                         PluginLicenseHandler.InstalledPlugins_Static.Where(x => x.IsWindowsService == false).ToList().ForEach(x => plugins.Add(new AutoUpdateDLL.com.galsavio.www.PluginAutoUpdateInformation { PluginId = x.DecryptedModuleId, Version = x.PluginVersion, PluginName = x.PluginName }));
                     }
 
-                    return AutoUpdateManager.CheckAutoUpdate(GetProxy(), UserActivationInfo.LicenseKey, UserActivationInfo.MachineID, UserActivationInfo.CurrentInstalledVersion, true, plugins);
+                    var result = AutoUpdateManager.CheckAutoUpdate(GetProxy(), UserActivationInfo.LicenseKey, UserActivationInfo.MachineID, UserActivationInfo.CurrentInstalledVersion, true, plugins);
+                    return result;
                 }
                 catch (Exception ex)
                 {
