@@ -22,7 +22,7 @@ namespace MobileSNGenerator
                     try
                     {
                         Assembly assembly = Assembly.LoadFrom(Path.Combine(currentDir, "Galsavio.Communication.MobileForce.Client.SerialNumber.dll"));
-                        var deviceSN = (object)null;
+                        object deviceSN = null;
                         foreach(Type type in assembly.GetTypes())
                         {
                             if(type.Name.EndsWith("DeviceSerialNumber"))
@@ -57,7 +57,7 @@ namespace MobileSNGenerator
                     {
                         Assembly assembly = Assembly.LoadFrom(Path.Combine(currentDir, "Galsavio.Communication.MobileForce.Client.Device.dll"));
 
-                        var deviceSN = (object)null;
+                        object deviceSN = null;
                         foreach (Type type in assembly.GetTypes())
                         {
                             if (type.Name.EndsWith("DeviceSerialNumber"))
@@ -88,7 +88,7 @@ namespace MobileSNGenerator
                         // printed and ExtractAppID still runs.
                         Assembly assembly = Assembly.LoadFrom(Path.Combine(currentDir, "Galsavio.Communication.Center.Client.Device.dll"));
 
-                        var deviceSN = (object)null;
+                        object deviceSN = null;
                         foreach (Type type in assembly.GetTypes())
                         {
                             if (type.Name.EndsWith("DeviceSerialNumber"))
@@ -129,16 +129,16 @@ namespace MobileSNGenerator
             {
                 string[] files = Directory.GetFiles(currentDir, "*.exe");
 
-                foreach (string str in files)
+                foreach (string file in files)
                 {
                     // Skips the updater and this tool itself. EndsWith is case-sensitive, so a
                     // differently cased file name is not skipped and gets loaded.
-                    if (!str.EndsWith("updater.exe") && !str.EndsWith("MobileSNGenerator.exe"))
+                    if (!file.EndsWith("updater.exe") && !file.EndsWith("MobileSNGenerator.exe"))
                     {
                         Assembly assembly;
                         try
                         {
-                            assembly = Assembly.LoadFrom(str);
+                            assembly = Assembly.LoadFrom(file);
                         }
                         catch (BadImageFormatException)
                         {
